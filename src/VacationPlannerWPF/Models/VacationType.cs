@@ -1,0 +1,8 @@
+namespace VacationPlannerWPF.Models
+{
+    public enum VacationType
+    {
+        Main,
+        Additional,
+    }
+}
