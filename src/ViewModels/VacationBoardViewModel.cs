@@ -369,7 +369,7 @@ namespace VacationPlannerWPF.ViewModels
             return current;
         }
 
-        public (int calendarDays, int holidayDays, int totalDays) GetHolidayInfoInVacation(DateTime startDate, DateTime endDate)
+        public (int payableDays, int holidayDays, int totalCalendarDays) GetHolidayInfoInVacation(DateTime startDate, DateTime endDate)
         {
             var holidays = GetHolidaysForYear(startDate.Year);
             var holidayDays = holidays.Count(h => h >= startDate && h <= endDate);
@@ -393,7 +393,7 @@ namespace VacationPlannerWPF.ViewModels
             return (seniorityDays, holidayDays, totalDays);
         }
 
-        public (bool isValid, string message) ValidateVacationChanges(int employeeId, int vacationId, DateTime newStartDate, DateTime newEndDate, int year)
+        public (bool IsValid, string Message) ValidateVacationChanges(int employeeId, int vacationId, DateTime newStartDate, DateTime newEndDate, int year)
         {
             try
             {
@@ -451,7 +451,7 @@ namespace VacationPlannerWPF.ViewModels
                 else
                 {
                     var holidayInfo = GetHolidayInfoInVacation(newStartDate, newEndDate);
-                    newDuration2 = holidayInfo.calendarDays;
+                    newDuration2 = holidayInfo.payableDays;
                 }
 
                 if (usedDays + newDuration2 > allowedDays)
@@ -715,6 +715,7 @@ namespace VacationPlannerWPF.ViewModels
                                 Position = employee.Position,
                                 Department = employee.Department,
                                 Shift = employee.Shift,
+                                Duration = vacation.Duration,
                                 Color = color,
                                 ToolTip = GetVacationToolTip(vacation, employee)
                             });
@@ -771,7 +772,7 @@ namespace VacationPlannerWPF.ViewModels
                 else
                 {
                     var holidayInfo = GetHolidayInfoInVacation(newStartDate, newEndDate);
-                    UpdateVacationWithUsageTracking(vacationId, newStartDate, newEndDate, holidayInfo.calendarDays);
+                    UpdateVacationWithUsageTracking(vacationId, newStartDate, newEndDate, holidayInfo.payableDays);
                 }
             }
             catch (Exception ex)
@@ -875,7 +876,7 @@ namespace VacationPlannerWPF.ViewModels
             return -1;
         }
 
-        public (double percentage, int maxCount) GetMonthlyStats(int month)
+        public (double percentage, int count) GetMonthlyStats(int month)
         {
             try
             {

@@ -1685,6 +1685,21 @@ namespace VacationPlannerWPF.ViewModels
             }
         }
 
+        // Поиск дочернего элемента заданного типа в визуальном дереве
+        private static T FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+        {
+            for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
+                if (child is T found)
+                    return found;
+                var result = FindVisualChild<T>(child);
+                if (result != null)
+                    return result;
+            }
+            return null;
+        }
+
         internal void InitializeFilteredCollections()
         {
             InitializeDepartmentFilters();

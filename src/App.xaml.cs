@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace VacationPlannerWPF
+{
+    public partial class App : Application
+    {
+    }
+}

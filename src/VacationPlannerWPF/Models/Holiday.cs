@@ -1,0 +1,11 @@
+using System;
+
+namespace VacationPlannerWPF.Models
+{
+    public class Holiday
+    {
+        public int Id { get; set; }
+        public DateTime Date { get; set; }
+        public string Comment { get; set; }
+    }
+}
