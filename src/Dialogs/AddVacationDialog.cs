@@ -70,6 +70,8 @@ namespace VacationPlannerWPF.Dialogs
         private List<Employee> _employees;
         private List<Holiday> _holidays;
         private List<Department> _departments;
+        // Сотрудник, чьи дни на дорогу взяты редактируемым отпуском (EditVacationDialog)
+        protected int? _travelDaysOwnerId = null;
 
         public int SelectedYear
         {
@@ -154,7 +156,7 @@ namespace VacationPlannerWPF.Dialogs
                     // Сброс значений при смене сотрудника
                     MainVacationDaysToTake = Math.Min(14, AvailableMainDays);
 
-                    IsTravelDaysAllowed = MainVacationDaysToTake > 0 && !value.TravelDaysUsed;
+                    IsTravelDaysAllowed = MainVacationDaysToTake > 0 && !(value.TravelDaysUsed && value.Id != _travelDaysOwnerId);
                     IncludesTravelDays = false;
                     TravelDaysCount = 0;
 
@@ -206,7 +208,7 @@ namespace VacationPlannerWPF.Dialogs
 
                 if (SelectedEmployee != null)
                 {
-                    IsTravelDaysAllowed = _mainVacationDaysToTake > 0 && !SelectedEmployee.TravelDaysUsed;
+                    IsTravelDaysAllowed = _mainVacationDaysToTake > 0 && !(SelectedEmployee.TravelDaysUsed && SelectedEmployee.Id != _travelDaysOwnerId);
                     if (!IsTravelDaysAllowed)
                     {
                         IncludesTravelDays = false;
@@ -431,7 +433,7 @@ namespace VacationPlannerWPF.Dialogs
 
             // Команды для основного отпуска
             IncreaseMainDaysCommand = new RelayCommand(() => MainVacationDaysToTake++, 
-                () => SelectedEmployee != null && MainVacationDaysToTake < SelectedEmployee.AvailableVacationDays);
+                () => SelectedEmployee != null && MainVacationDaysToTake < AvailableMainDays);
             DecreaseMainDaysCommand = new RelayCommand(() => MainVacationDaysToTake--, 
                 () => MainVacationDaysToTake > 0);
 
@@ -445,10 +447,10 @@ namespace VacationPlannerWPF.Dialogs
         // Constructor with employees list, holidays list, and desired year, and existing vacations
         public AddVacationDialog(List<Employee> employees, List<Holiday> holidays, List<Department> departments, int? selectedYear, List<Vacation> existingVacations = null) : this()
         {
+            _existingVacations = existingVacations ?? new List<Vacation>();
             Employees = employees ?? throw new ArgumentNullException(nameof(employees));
             Holidays = holidays ?? throw new ArgumentNullException(nameof(holidays));
             Departments = departments ?? throw new ArgumentNullException(nameof(departments));
-            _existingVacations = existingVacations ?? new List<Vacation>();
             int year = selectedYear ?? DateTime.Now.Year + 1; // Default year if not specified
             SelectedYear = year;
 
