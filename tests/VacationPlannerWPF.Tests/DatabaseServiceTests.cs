@@ -5,7 +5,7 @@ using VacationPlannerWPF.Models;
 using VacationPlannerWPF.Services;
 using Xunit;
 
-// DatabaseService finds its file through XDG_CONFIG_HOME, which is process-wide.
+// DatabaseService находит свой файл через XDG_CONFIG_HOME, а он общий для всего процесса.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace VacationPlannerWPF.Tests
@@ -25,7 +25,7 @@ namespace VacationPlannerWPF.Tests
             Directory.Delete(_dir, true);
         }
 
-        // A program start on this test's file; firstRun: as a fresh process, which adds the sample data to an empty file.
+        // Запуск программы на файле этого теста; firstRun: как новый процесс, который добавляет тестовые данные в пустую базу.
         private static DatabaseService Start(bool firstRun = false)
         {
             typeof(DatabaseService).GetField("_isFirstRun", BindingFlags.NonPublic | BindingFlags.Static)!
@@ -54,7 +54,7 @@ namespace VacationPlannerWPF.Tests
             EmployeeId = employeeId, StartDate = start, EndDate = start.AddDays(days - 1), Duration = days, Breakdown = breakdown
         };
 
-        // ---------- job 1: start ----------
+        // ---------- задача 1: запуск ----------
 
         [Fact]
         public void FirstStart_AddsSampleDataOnlyToAnEmptyDatabase()
@@ -79,7 +79,7 @@ namespace VacationPlannerWPF.Tests
                 Assert.Equal(12, db.GetVacationPercentages().Count);
             }
 
-            // a file that already holds the user's data gets no sample data
+            // в базу, где уже есть данные пользователя, тестовые данные не добавляются
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(_dir, "own")).FullName);
             Assert.True(Start().AddDepartment(new Department { Name = "Склад" }));
             var started = Start(firstRun: true);
@@ -88,10 +88,10 @@ namespace VacationPlannerWPF.Tests
 
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _dir);
             AssertSampleData(Start(firstRun: true));
-            AssertSampleData(Start(firstRun: true)); // the next start on the same file adds nothing again
+            AssertSampleData(Start(firstRun: true)); // следующий запуск на том же файле ничего не добавляет
         }
 
-        // ---------- job 2: company data ----------
+        // ---------- задача 2: данные компании ----------
 
         [Fact]
         public void CompanyData_SavedAndShownAtTheNextStart()
@@ -104,7 +104,7 @@ namespace VacationPlannerWPF.Tests
             Assert.Equal(("ООО Лютик", "Петров П.П.", "Генеральный директор"), (company.Name, company.Director, company.DirectorPosition));
         }
 
-        // ---------- job 3: departments ----------
+        // ---------- задача 3: отделы ----------
 
         [Fact]
         public void Departments_AddRenameDelete_NamesUnique_DeleteTakesPositionsAndFreesEmployees()
@@ -129,7 +129,7 @@ namespace VacationPlannerWPF.Tests
             Assert.Equal((0, ""), (left.DepartmentId, left.Department));
         }
 
-        // ---------- job 4: positions and shifts ----------
+        // ---------- задача 4: должности и смены ----------
 
         [Fact]
         public void Positions_ShiftCountMakesShifts_ChangeRebuildsThem_DeleteFreesEmployees()
@@ -155,7 +155,7 @@ namespace VacationPlannerWPF.Tests
             Assert.Equal(new[] { pos.Id }, db.GetPositions().Select(p => p.Id));
         }
 
-        // ---------- job 5: employees ----------
+        // ---------- задача 5: сотрудники ----------
 
         [Fact]
         public void Employees_AddUpdateDelete_WithAdditionalVacations()
@@ -215,7 +215,7 @@ namespace VacationPlannerWPF.Tests
             Assert.Equal(new[] { "Стаж" }, db.GetAdditionalVacationTemplates().Select(t => t.Name));
         }
 
-        // ---------- job 7: vacations and the used days under them ----------
+        // ---------- задача 7: отпуска и использованные дни ----------
 
         [Fact]
         public void Vacations_AddUpdateDelete_CountUsedAndAvailableDays()
@@ -223,7 +223,7 @@ namespace VacationPlannerWPF.Tests
             var db = Start();
             var (_, _, emp) = Staff(db);
             int avId = db.GetEmployee(emp.Id).AdditionalVacations.Single().Id;
-            // as MainViewModel stores it: main, additional (with its name) and travel days
+            // как сохраняет MainViewModel: основные, дополнительные (с названием) и дни на дорогу
             var vacation = NewVacation(emp.Id, new DateTime(Year, 6, 1), 15, $"M:10,A:{avId}:3:Ненормированный день,T:2");
             vacation.IncludesTravelDays = true;
             Assert.True(db.AddVacation(vacation));
@@ -277,7 +277,7 @@ namespace VacationPlannerWPF.Tests
             Assert.False(db.IsTravelDaysUsed(emp.Id));
         }
 
-        // ---------- job 9: holidays ----------
+        // ---------- задача 9: праздники ----------
 
         [Fact]
         public void Holidays_AddEditDelete_OneHolidayPerDate()
@@ -298,7 +298,7 @@ namespace VacationPlannerWPF.Tests
             Assert.Equal(new[] { "День труда" }, db.GetHolidays().Select(h => h.Comment));
         }
 
-        // ---------- job 10: monthly quotas ----------
+        // ---------- задача 10: процент отпусков по месяцам ----------
 
         [Fact]
         public void VacationPercentages_TwelveDefaults_AnUpdateKeptAtTheNextStart()
