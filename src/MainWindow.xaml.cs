@@ -8,5 +8,11 @@ namespace VacationPlannerWPF
         {
             InitializeComponent();
         }
+
+        // Повторная проверка лицензии (MainViewModel.RefreshLicenseStatus)
+        private void RefreshLicenseButton_Click(object sender, RoutedEventArgs e)
+        {
+            ((ViewModels.MainViewModel)DataContext).RefreshLicenseStatus();
+        }
     }
 }

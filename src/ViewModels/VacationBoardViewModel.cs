@@ -310,23 +310,7 @@ namespace VacationPlannerWPF.ViewModels
 
                 if (_databaseService.UpdateVacation(vacation))
                 {
-                    if (!IsCompositeVacation(vacation))
-                    {
-                        if (daysDifference.HasValue && daysDifference.Value != 0)
-                        {
-                            UpdateVacationUsageForResize(vacation.EmployeeId, originalYear, daysDifference.Value);
-                        }
-                        else
-                        {
-                            UpdateVacationUsageAfterChange(vacation.EmployeeId, originalYear, vacation.Duration, calendarDays);
-                            
-                            if (originalStartDate.Year != newStartDate.Year)
-                            {
-                                UpdateVacationUsageAfterChange(vacation.EmployeeId, newStartDate.Year, 0, calendarDays);
-                            }
-                        }
-                    }
-
+                    // Использованные дни за старый и новый год пересчитывает сам DatabaseService.UpdateVacation
                     LoadVacationData();
                     Console.WriteLine($"Отпуск обновлен: {newStartDate:dd.MM} - {newEndDate:dd.MM}, {vacation.Duration} дней");
                 }
@@ -523,15 +507,7 @@ namespace VacationPlannerWPF.ViewModels
 
                 if (_databaseService.UpdateVacation(vacation))
                 {
-                    var daysDifference = vacation.Duration;
-                    
-                    UpdateVacationUsageAfterChange(employeeId, originalStartDate.Year, originalDuration, daysDifference);
-                    
-                    if (originalStartDate.Year != newStartDate.Year)
-                    {
-                        UpdateVacationUsageAfterChange(employeeId, newStartDate.Year, 0, daysDifference);
-                    }
-
+                    // Использованные дни за старый и новый год пересчитывает сам DatabaseService.UpdateVacation
                     LoadVacationData();
                     return true;
                 }

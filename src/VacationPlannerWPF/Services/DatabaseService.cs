@@ -1621,7 +1621,7 @@ ORDER BY v.start_date DESC";
                                 {
                                     calculatedUsedDays += days;
                                 }
-                                else if (kv[0] == "A" && kv.Length == 3 && int.TryParse(kv[2], out int addDays))
+                                else if (kv[0] == "A" && kv.Length >= 3 && int.TryParse(kv[2], out int addDays))
                                 {
                                     calculatedUsedDays += addDays;
                                 }

@@ -482,6 +482,7 @@ namespace VacationPlannerWPF.ViewModels
                 employee.UsedDays = _databaseService.GetEmployeeUsedVacationDays(employee.Id, vacationYear);
                 Employees.Add(employee);
             }
+            CheckLicenseAndApplyRestrictions();
         }
 
         internal void LoadVacations()
@@ -619,7 +620,7 @@ namespace VacationPlannerWPF.ViewModels
         private async void AddEmployee()
         {
             // Проверяем лицензию на ограничения демо-версии
-            if (!_licenseManager.IsLicenseValid() && _employees.Count >= DEMO_EMPLOYEE_LIMIT)
+            if (!_licenseManager.IsLicenseValid() && _databaseService.GetEmployees().Count >= DEMO_EMPLOYEE_LIMIT)
             {
                 await ShowMessage("Ограничение демо-версии", 
                     $"Демо-версия позволяет добавлять не более {DEMO_EMPLOYEE_LIMIT} сотрудников.\n\n" +
@@ -784,7 +785,7 @@ namespace VacationPlannerWPF.ViewModels
                     return;
                 }
 
-                var dialog = new AddVacationDialog(Employees.ToList(), Holidays.ToList(), Departments.ToList(), SelectedYear, _databaseService.GetVacations());
+                var dialog = new AddVacationDialog(Employees.ToList(), _databaseService.GetHolidays(), Departments.ToList(), SelectedYear, _databaseService.GetVacations());
 
                 if (GetParentWindow() != null ? dialog.ShowDialog() == true : false)
                 {
@@ -960,7 +961,7 @@ namespace VacationPlannerWPF.ViewModels
 
             try
             {
-                var dialog = new EditVacationDialog(vacation, Employees.ToList(), Holidays.ToList(), _databaseService.GetVacations());
+                var dialog = new EditVacationDialog(vacation, Employees.ToList(), _databaseService.GetHolidays(), _databaseService.GetVacations());
 
                 if (GetParentWindow() != null ? dialog.ShowDialog() == true : false)
                 {
@@ -1215,6 +1216,7 @@ namespace VacationPlannerWPF.ViewModels
                     Holidays.Add(newHoliday);
                 }
             }
+            LoadHolidays();
 
             ClearSelection();
             NewHolidayComment = string.Empty;
