@@ -147,6 +147,17 @@ namespace VacationPlannerWPF.Tests
             Assert.Equal("Старший грузчик", stored.Name);
             Assert.Equal(new[] { 1 }, stored.Shifts.Select(s => s.ShiftNumber));
 
+            // как EditPosition: после пересоздания смен число смен сохраняется у сотрудников должности
+            var staffPosition = db.GetPosition(emp.PositionId);
+            staffPosition.ShiftCount = 3;
+            Assert.True(db.UpdatePosition(staffPosition));
+            foreach (var employee in db.GetEmployees().Where(e => e.PositionId == staffPosition.Id))
+            {
+                employee.PositionShiftCount = staffPosition.ShiftCount;
+                Assert.True(db.UpdateEmployee(employee));
+            }
+            Assert.Equal(3, db.GetEmployee(emp.Id).PositionShiftCount);
+
             Assert.True(db.DeletePosition(emp.PositionId));
             Assert.Null(db.GetPosition(emp.PositionId));
             Assert.Empty(db.GetShiftsByPosition(emp.PositionId));
@@ -170,11 +181,14 @@ namespace VacationPlannerWPF.Tests
             stored.Name = "Орлов Олег Петрович";
             stored.ShiftId = pos.Shifts[1].Id;
             stored.VacationDays = 31;
-            stored.AdditionalVacations = new() { new() { Name = "Вредность", Days = 7 }, new() { Name = "Стаж", Days = 2 } };
+            var kept = stored.AdditionalVacations.Single();
+            stored.AdditionalVacations.Add(new() { Name = "Стаж", Days = 2 });
             Assert.True(db.UpdateEmployee(stored));
             var updated = Assert.Single(db.GetEmployees());
             Assert.Equal(("Орлов Олег Петрович", "Смена 2", 31), (updated.Name, updated.Shift, updated.VacationDays));
-            Assert.Equal(new[] { "Вредность", "Стаж" }, updated.AdditionalVacations.Select(a => a.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "Ненормированный день", "Стаж" }, updated.AdditionalVacations.Select(a => a.Name).OrderBy(n => n));
+            // оставшийся доп. отпуск сохраняет id: на него ссылается разбивка отпусков "A:id:n"
+            Assert.Equal(kept.Id, updated.AdditionalVacations.Single(a => a.Name == kept.Name).Id);
 
             Assert.True(db.DeleteEmployee(emp.Id));
             Assert.Null(db.GetEmployee(emp.Id));

@@ -1102,9 +1102,9 @@ namespace VacationPlannerWPF.Services
                     command.Parameters.AddWithValue("@id", employee.Id);
                     command.Parameters.AddWithValue("@personnel_number", employee.PersonnelNumber.Trim());
                     command.Parameters.AddWithValue("@name", employee.Name);
-                    command.Parameters.AddWithValue("@department_id", employee.DepartmentId);
-                    command.Parameters.AddWithValue("@position_id", employee.PositionId);
-                    command.Parameters.AddWithValue("@shift_id", employee.ShiftId);
+                    command.Parameters.AddWithValue("@department_id", employee.DepartmentId > 0 ? employee.DepartmentId : DBNull.Value);
+                    command.Parameters.AddWithValue("@position_id", employee.PositionId > 0 ? employee.PositionId : DBNull.Value);
+                    command.Parameters.AddWithValue("@shift_id", employee.ShiftId > 0 ? employee.ShiftId : DBNull.Value);
                     command.Parameters.AddWithValue("@vacation_days", employee.VacationDays);
                     command.Parameters.AddWithValue("@used_days", employee.UsedDays);
                     command.Parameters.AddWithValue("@position_shift_count", employee.PositionShiftCount);
@@ -1127,8 +1127,9 @@ namespace VacationPlannerWPF.Services
                             {
                                 var avCmd = connection.CreateCommand();
                                 avCmd.CommandText = @"
-                            INSERT INTO additional_vacations (employee_id, name, days)
-                            VALUES (@employee_id, @name, @days)";
+                            INSERT INTO additional_vacations (id, employee_id, name, days)
+                            VALUES (@id, @employee_id, @name, @days)";
+                                avCmd.Parameters.AddWithValue("@id", av.Id > 0 ? av.Id : DBNull.Value);
                                 avCmd.Parameters.AddWithValue("@employee_id", employee.Id);
                                 avCmd.Parameters.AddWithValue("@name", av.Name);
                                 avCmd.Parameters.AddWithValue("@days", av.Days);
