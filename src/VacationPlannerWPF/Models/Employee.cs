@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace VacationPlannerWPF.Models
@@ -20,16 +19,11 @@ namespace VacationPlannerWPF.Models
         public int TravelDays { get; set; }
 
         [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(AvailableVacationDays))]
         private int _usedDays;
 
         [ObservableProperty]
         private bool _travelDaysUsed;
 
         public ObservableCollection<AdditionalVacation> AdditionalVacations { get; set; } = new();
-
-        // Доступные дни = основные дни + доп. отпуска - использованные дни (как в DatabaseService)
-        public int AvailableVacationDays =>
-            VacationDays + (AdditionalVacations?.Sum(a => a.Days) ?? 0) - UsedDays;
     }
 }
