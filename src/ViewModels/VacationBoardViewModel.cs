@@ -288,9 +288,6 @@ namespace VacationPlannerWPF.ViewModels
                     }
                 }
                 
-                var originalStartDate = vacation.StartDate;
-                var originalYear = originalStartDate.Year;
-
                 vacation.StartDate = newStartDate;
                 vacation.EndDate = newEndDate;
 
@@ -485,10 +482,6 @@ namespace VacationPlannerWPF.ViewModels
                 var vacation = _databaseService.GetVacationById(vacationId);
                 if (vacation == null) return false;
 
-                var originalStartDate = vacation.StartDate;
-                var originalDuration = vacation.Duration;
-                var employeeId = vacation.EmployeeId;
-
                 vacation.StartDate = newStartDate;
                 vacation.EndDate = newEndDate;
                 
@@ -518,22 +511,6 @@ namespace VacationPlannerWPF.ViewModels
             {
                 Console.WriteLine("UpdateVacationWithUsageTracking error: " + ex.Message);
                 return false;
-            }
-        }
-
-        private void UpdateVacationUsageAfterChange(int employeeId, int year, int oldDays, int newDays)
-        {
-            try
-            {
-                var currentUsedDays = _databaseService.GetEmployeeUsedVacationDays(employeeId, year);
-                var newUsedDays = currentUsedDays - oldDays + newDays;
-                
-                _databaseService.UpdateEmployeeUsedVacationDays(employeeId, year, newUsedDays);
-                Console.WriteLine($"Обновлен vacation_usage: сотрудник {employeeId}, год {year}, было {currentUsedDays}, стало {newUsedDays}");
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine("UpdateVacationUsageAfterChange error: " + ex.Message);
             }
         }
 
@@ -760,22 +737,6 @@ namespace VacationPlannerWPF.ViewModels
         public VacationPlannerWPF.Models.Vacation? GetVacationById(int vacationId)
         {
             return _databaseService.GetVacationById(vacationId);
-        }
-
-        private void UpdateVacationUsageForResize(int employeeId, int year, int daysDifference)
-        {
-            try
-            {
-                var currentUsedDays = _databaseService.GetEmployeeUsedVacationDays(employeeId, year);
-                var newUsedDays = currentUsedDays + daysDifference;
-                
-                _databaseService.UpdateEmployeeUsedVacationDays(employeeId, year, newUsedDays);
-                Console.WriteLine($"Обновлен vacation_usage: сотрудник {employeeId}, год {year}, было {currentUsedDays}, стало {newUsedDays}, разница {daysDifference}");
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine("UpdateVacationUsageForResize error: " + ex.Message);
-            }
         }
 
         public int[] GetDaysInMonths()

@@ -2163,7 +2163,6 @@ namespace VacationPlannerWPF.Views
         {
             // Рассчитываем координаты отпуска
             var yearStart = new DateTime(_viewModel.Year, 1, 1);
-            var employeeNames = _viewModel.GetEmployeeNames();
             int employeeIndex = _viewModel.GetEmployeeIndexById(vacation.EmployeeId);
             
             if (employeeIndex < 0) return;
