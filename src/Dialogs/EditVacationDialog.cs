@@ -33,6 +33,10 @@ namespace VacationPlannerWPF.Dialogs
             SelectedDepartment = Departments.FirstOrDefault(d => d.Id == employee?.DepartmentId);
             SelectedEmployee = employee;
 
+            // Отпуск остаётся у своего сотрудника: отдел и сотрудник видны, но не меняются
+            DepartmentComboBox.IsEnabled = false;
+            EmployeeComboBox.IsEnabled = false;
+
             // Разбивка "M:n,T:n,A:id:n[:name]"; старые отпуска без разбивки — целиком основной или доп. отпуск
             string breakdown = !string.IsNullOrEmpty(vacation.Breakdown) ? vacation.Breakdown
                 : vacation.Type == VacationType.Main ? $"M:{vacation.Duration}"

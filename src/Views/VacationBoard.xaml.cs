@@ -2188,6 +2188,7 @@ namespace VacationPlannerWPF.Views
                 Fill = Brushes.Transparent, // Прозрачный фон
                 Stroke = strokeBrush,
                 StrokeThickness = strokeThickness,
+                IsHitTestVisible = false, // Обводка не перехватывает мышь у отпуска
                 Tag = $"outline_{vacation.EmployeeName}_{vacation.StartDate:yyyyMMdd}"
             };
             Canvas.SetLeft(outlineRect, startX);

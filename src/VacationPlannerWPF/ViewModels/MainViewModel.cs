@@ -1153,6 +1153,12 @@ namespace VacationPlannerWPF.ViewModels
                             if (employee != null)
                             {
                                 employee.UsedDays = _databaseService.GetEmployeeUsedVacationDays(employee.Id, vacationYear);
+
+                                // Дни на дорогу пересчитываем по оставшимся отпускам года, как при изменении
+                                bool travelDaysUsed = _databaseService.GetVacations()
+                                    .Any(v => v.EmployeeId == employee.Id && v.IncludesTravelDays && v.StartDate.Year == vacationYear);
+                                _databaseService.UpdateEmployeeTravelDaysUsed(employee.Id, travelDaysUsed);
+                                employee.TravelDaysUsed = travelDaysUsed;
                             }
 
                             await ShowMessage("Успех", $"Отпуск сотрудника {vacation.EmployeeName} успешно удален.");
@@ -1313,6 +1319,7 @@ namespace VacationPlannerWPF.ViewModels
                         }
                         else
                         {
+                            LoadHolidays(); // Возвращаем сохранённые дату и комментарий
                             await ShowMessage("Ошибка", "Ошибка при обновлении праздника в базе данных");
                         }
                     }
@@ -1559,6 +1566,7 @@ namespace VacationPlannerWPF.ViewModels
                         var newName = dialog.GetDepartmentName();
                         if (!string.IsNullOrWhiteSpace(newName) && newName != department.Name)
                         {
+                            var oldName = department.Name;
                             department.Name = newName;
 
                             if (_databaseService.UpdateDepartment(department))
@@ -1568,6 +1576,8 @@ namespace VacationPlannerWPF.ViewModels
                             }
                             else
                             {
+                                // Имя не сохранено: показываем прежнее
+                                department.Name = oldName;
                                 await ShowMessage("Ошибка", "Не удалось обновить отдел в базе данных");
                             }
                         }
