@@ -72,9 +72,18 @@ namespace VacationPlannerWPF.Tests
                 Assert.Equal(8, employees.Count);
                 var ivanov = employees.Single(e => e.PersonnelNumber == "001");
                 Assert.Equal(("ИТ", "Разработчик"), (ivanov.Department, ivanov.Position));
+                // смена каждого сотрудника — первая смена его должности
+                Assert.All(employees, e => Assert.Equal(
+                    positions.Single(p => p.Id == e.PositionId).Shifts.Single(s => s.ShiftNumber == 1).Id, e.ShiftId));
                 var vacations = db.GetVacations();
                 Assert.Equal(3, vacations.Count);
                 Assert.All(vacations, v => Assert.Equal(Year, v.StartDate.Year));
+                // дни тестовых отпусков учтены как использованные
+                Assert.All(vacations, v =>
+                {
+                    Assert.Equal(v.Duration, db.GetEmployeeUsedVacationDays(v.EmployeeId, Year));
+                    Assert.Equal(v.Duration, employees.Single(e => e.Id == v.EmployeeId).UsedDays);
+                });
                 Assert.Equal(7, db.GetHolidays().Count);
                 Assert.Equal(12, db.GetVacationPercentages().Count);
             }

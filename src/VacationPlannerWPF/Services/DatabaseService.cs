@@ -340,17 +340,19 @@ namespace VacationPlannerWPF.Services
             ("008", "Попова Елена Викторовна", 6, 8, 1, 28)
         };
 
-            foreach (var (number, name, deptId, posId, shiftId, vacationDays) in employees)
+            // Номер смены — в пределах должности сотрудника: сохраняем id смены с этим номером
+            foreach (var (number, name, deptId, posId, shiftNumber, vacationDays) in employees)
             {
                 var command = connection.CreateCommand();
                 command.CommandText = @"
                     INSERT INTO employees (personnel_number, name, department_id, position_id, shift_id, vacation_days)
-                    VALUES (@personnel_number, @name, @department_id, @position_id, @shift_id, @vacation_days)";
+                    VALUES (@personnel_number, @name, @department_id, @position_id,
+                            (SELECT id FROM shifts WHERE position_id = @position_id AND shift_number = @shift_number), @vacation_days)";
                 command.Parameters.AddWithValue("@personnel_number", number);
                 command.Parameters.AddWithValue("@name", name);
                 command.Parameters.AddWithValue("@department_id", deptId);
                 command.Parameters.AddWithValue("@position_id", posId);
-                command.Parameters.AddWithValue("@shift_id", shiftId);
+                command.Parameters.AddWithValue("@shift_number", shiftNumber);
                 command.Parameters.AddWithValue("@vacation_days", vacationDays);
                 command.ExecuteNonQuery();
             }
@@ -379,6 +381,9 @@ namespace VacationPlannerWPF.Services
                 command.Parameters.AddWithValue("@status", status);
                 command.Parameters.AddWithValue("@duration", duration);
                 command.ExecuteNonQuery();
+
+                // Учитываем использованные дни за год, как в AddVacation
+                UpdateVacationUsageForYear(connection, new Vacation { EmployeeId = empId }, start.Year);
             }
         }
 
