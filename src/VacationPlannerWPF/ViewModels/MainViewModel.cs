@@ -1103,10 +1103,7 @@ namespace VacationPlannerWPF.ViewModels
 
                 if (_databaseService.UpdateVacation(vacation))
                 {
-                    bool travelDaysUsed = _databaseService.GetVacations()
-                        .Any(v => v.EmployeeId == employee.Id && v.IncludesTravelDays && v.StartDate.Year == vacationYear);
-                    _databaseService.UpdateEmployeeTravelDaysUsed(employee.Id, travelDaysUsed);
-                    employee.TravelDaysUsed = travelDaysUsed;
+                    UpdateTravelDaysUsed(employee, vacationYear);
 
                     RefreshVacationsOnly();
                     employee.UsedDays = _databaseService.GetEmployeeUsedVacationDays(employee.Id, vacationYear);
@@ -1122,6 +1119,15 @@ namespace VacationPlannerWPF.ViewModels
             {
                 await ShowMessage("Ошибка", $"Не удалось обработать обновление отпуска: {ex.Message}");
             }
+        }
+
+        // Дни на дорогу пересчитываем по отпускам сотрудника за год: в базе и в списке сотрудников
+        private void UpdateTravelDaysUsed(Employee employee, int year)
+        {
+            bool travelDaysUsed = _databaseService.GetVacations()
+                .Any(v => v.EmployeeId == employee.Id && v.IncludesTravelDays && v.StartDate.Year == year);
+            _databaseService.UpdateEmployeeTravelDaysUsed(employee.Id, travelDaysUsed);
+            employee.TravelDaysUsed = travelDaysUsed;
         }
 
         private async void DeleteVacation(Vacation vacation)
@@ -1153,12 +1159,7 @@ namespace VacationPlannerWPF.ViewModels
                             if (employee != null)
                             {
                                 employee.UsedDays = _databaseService.GetEmployeeUsedVacationDays(employee.Id, vacationYear);
-
-                                // Дни на дорогу пересчитываем по оставшимся отпускам года, как при изменении
-                                bool travelDaysUsed = _databaseService.GetVacations()
-                                    .Any(v => v.EmployeeId == employee.Id && v.IncludesTravelDays && v.StartDate.Year == vacationYear);
-                                _databaseService.UpdateEmployeeTravelDaysUsed(employee.Id, travelDaysUsed);
-                                employee.TravelDaysUsed = travelDaysUsed;
+                                UpdateTravelDaysUsed(employee, vacationYear);
                             }
 
                             await ShowMessage("Успех", $"Отпуск сотрудника {vacation.EmployeeName} успешно удален.");
