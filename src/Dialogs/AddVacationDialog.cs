@@ -70,8 +70,6 @@ namespace VacationPlannerWPF.Dialogs
         private List<Employee> _employees;
         private List<Holiday> _holidays;
         private List<Department> _departments;
-        // Сотрудник, чьи дни на дорогу взяты редактируемым отпуском (EditVacationDialog)
-        protected int? _travelDaysOwnerId = null;
 
         public int SelectedYear
         {
@@ -156,7 +154,7 @@ namespace VacationPlannerWPF.Dialogs
                     // Сброс значений при смене сотрудника
                     MainVacationDaysToTake = Math.Min(14, AvailableMainDays);
 
-                    IsTravelDaysAllowed = MainVacationDaysToTake > 0 && !(value.TravelDaysUsed && value.Id != _travelDaysOwnerId);
+                    IsTravelDaysAllowed = MainVacationDaysToTake > 0 && !IsTravelDaysUsed(value.Id, SelectedDate.Year);
                     IncludesTravelDays = false;
                     TravelDaysCount = 0;
 
@@ -208,7 +206,7 @@ namespace VacationPlannerWPF.Dialogs
 
                 if (SelectedEmployee != null)
                 {
-                    IsTravelDaysAllowed = _mainVacationDaysToTake > 0 && !(SelectedEmployee.TravelDaysUsed && SelectedEmployee.Id != _travelDaysOwnerId);
+                    IsTravelDaysAllowed = _mainVacationDaysToTake > 0 && !IsTravelDaysUsed(SelectedEmployee.Id, SelectedDate.Year);
                     if (!IsTravelDaysAllowed)
                     {
                         IncludesTravelDays = false;
@@ -333,6 +331,7 @@ namespace VacationPlannerWPF.Dialogs
                         );
                         AdditionalVacationWrappers.Add(wrapper);
                     }
+                    IsTravelDaysAllowed = MainVacationDaysToTake > 0 && !IsTravelDaysUsed(SelectedEmployee.Id, value.Year);
                     OnPropertyChanged(nameof(MainVacationDaysLeftInfo));
                 }
                 
@@ -496,6 +495,14 @@ namespace VacationPlannerWPF.Dialogs
                 }
             }
             return usedDays;
+        }
+
+        /// <summary>
+        /// Взяты ли дни на дорогу в указанном году (редактируемый отпуск в список не входит).
+        /// </summary>
+        private bool IsTravelDaysUsed(int employeeId, int year)
+        {
+            return _existingVacations.Any(v => v.EmployeeId == employeeId && v.IncludesTravelDays && v.StartDate.Year == year);
         }
 
         /// <summary>

@@ -22,7 +22,6 @@ namespace VacationPlannerWPF.Dialogs
                    existingVacations.Where(v => v.Id != vacation.Id).ToList())
         {
             _vacation = vacation;
-            _travelDaysOwnerId = vacation.IncludesTravelDays ? vacation.EmployeeId : null;
             Title = "Редактировать отпуск";
 
             SelectedDate = vacation.StartDate;

@@ -335,6 +335,7 @@ namespace VacationPlannerWPF.ViewModels
             var current = startDate;
             var daysKept = 0;
             var holidays = GetHolidaysForYear(startDate.Year);
+            holidays.AddRange(GetHolidaysForYear(startDate.Year + 1)); // отпуск может перейти в следующий год
             
             while (daysKept < calendarDays)
             {
@@ -344,8 +345,9 @@ namespace VacationPlannerWPF.ViewModels
                 current = current.AddDays(1);
             }
             
-            var holidaysInRange = holidays.Where(h => h >= startDate && h <= current).ToList();
-            current = current.AddDays(holidaysInRange.Count);
+            // Праздники по порядку: каждый, попавший в отпуск или в его продление, сдвигает конец на день
+            foreach (var holiday in holidays.Where(h => h >= startDate).OrderBy(h => h))
+                if (holiday <= current) current = current.AddDays(1);
             
             return current;
         }
@@ -353,6 +355,7 @@ namespace VacationPlannerWPF.ViewModels
         public (int payableDays, int holidayDays, int totalCalendarDays) GetHolidayInfoInVacation(DateTime startDate, DateTime endDate)
         {
             var holidays = GetHolidaysForYear(startDate.Year);
+            if (endDate.Year != startDate.Year) holidays.AddRange(GetHolidaysForYear(endDate.Year));
             var holidayDays = holidays.Count(h => h >= startDate && h <= endDate);
             var totalDays = (endDate - startDate).Days + 1;
             var seniorityDays = 0;
@@ -360,8 +363,8 @@ namespace VacationPlannerWPF.ViewModels
             for (int k = 1; k <= totalDays; k++)
             {
                 var calculatedEnd = startDate.AddDays(k - 1);
-                var holidaysInRange = holidays.Where(h => h >= startDate && h <= calculatedEnd).Count();
-                calculatedEnd = calculatedEnd.AddDays(holidaysInRange);
+                foreach (var holiday in holidays.Where(h => h >= startDate).OrderBy(h => h))
+                    if (holiday <= calculatedEnd) calculatedEnd = calculatedEnd.AddDays(1);
                 
                 if (calculatedEnd >= endDate)
                 {
@@ -1135,7 +1138,7 @@ namespace VacationPlannerWPF.ViewModels
             {
                 var employeeVacations = _databaseService.GetVacations()
                     .Where(v => v.EmployeeId == employeeId && v.Id != excludeVacationId && 
-                               (v.StartDate.Year == newStartDate.Year || v.EndDate.Year == newStartDate.Year))
+                               (v.StartDate.Year == newStartDate.Year || v.EndDate.Year == newStartDate.Year || v.StartDate.Year == newEndDate.Year))
                     .ToList();
 
                 foreach (var vacation in employeeVacations)

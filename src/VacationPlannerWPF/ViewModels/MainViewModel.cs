@@ -895,11 +895,11 @@ namespace VacationPlannerWPF.ViewModels
                     { await ShowMessage("Ошибка лимита", $"Недостаточно дней по доп. отпуску '{av.Name}'. Доступно: {av.Days - usedForAv} дн."); return; }
                 }
 
-                if (travelDays > 0 && employee.TravelDaysUsed)
+                if (travelDays > 0 && allVacations.Any(v => v.IncludesTravelDays))
                 { await ShowMessage("Ошибка", "Дни на дорогу уже использованы в этом году."); return; }
 
                 // Check for overlap with other vacations
-                var conflictingVacations = allVacations
+                var conflictingVacations = _databaseService.GetVacations().Where(v => v.EmployeeId == employee.Id)
                     .Where(v =>
                         // New vacation start falls within existing one
                         (result.StartDate >= v.StartDate && result.StartDate <= v.EndDate) ||
@@ -1068,7 +1068,7 @@ namespace VacationPlannerWPF.ViewModels
                 if (travelDays > 0 && travelUsedByOthers)
                 { await ShowMessage("Ошибка", "Дни на дорогу уже использованы в другом отпуске."); return; }
 
-                var conflictingVacations = allVacations
+                var conflictingVacations = _databaseService.GetVacations().Where(v => v.EmployeeId == employee.Id && v.Id != result.Id)
                     .Where(v =>
                         (result.StartDate >= v.StartDate && result.StartDate <= v.EndDate) ||
                         (result.EndDate >= v.StartDate && result.EndDate <= v.EndDate) ||
