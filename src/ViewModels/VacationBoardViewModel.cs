@@ -359,11 +359,12 @@ namespace VacationPlannerWPF.ViewModels
             var holidayDays = holidays.Count(h => h >= startDate && h <= endDate);
             var totalDays = (endDate - startDate).Days + 1;
             var seniorityDays = 0;
+            var holidaysFromStart = holidays.Where(h => h >= startDate).OrderBy(h => h).ToList();
             
             for (int k = 1; k <= totalDays; k++)
             {
                 var calculatedEnd = startDate.AddDays(k - 1);
-                foreach (var holiday in holidays.Where(h => h >= startDate).OrderBy(h => h))
+                foreach (var holiday in holidaysFromStart)
                     if (holiday <= calculatedEnd) calculatedEnd = calculatedEnd.AddDays(1);
                 
                 if (calculatedEnd >= endDate)

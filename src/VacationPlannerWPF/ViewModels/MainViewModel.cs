@@ -851,8 +851,8 @@ namespace VacationPlannerWPF.ViewModels
                 }
 
                 // Проверяем лимиты раздельно
-                var allVacations = _databaseService.GetVacations()
-                    .Where(v => v.EmployeeId == employee.Id && v.StartDate.Year == vacationYear).ToList();
+                var employeeVacations = _databaseService.GetVacations().Where(v => v.EmployeeId == employee.Id).ToList();
+                var allVacations = employeeVacations.Where(v => v.StartDate.Year == vacationYear).ToList();
 
                 int usedMain = 0;
                 Dictionary<int, int> usedAdditional = new Dictionary<int, int>();
@@ -899,7 +899,7 @@ namespace VacationPlannerWPF.ViewModels
                 { await ShowMessage("Ошибка", "Дни на дорогу уже использованы в этом году."); return; }
 
                 // Check for overlap with other vacations
-                var conflictingVacations = _databaseService.GetVacations().Where(v => v.EmployeeId == employee.Id)
+                var conflictingVacations = employeeVacations
                     .Where(v =>
                         // New vacation start falls within existing one
                         (result.StartDate >= v.StartDate && result.StartDate <= v.EndDate) ||
@@ -1022,8 +1022,8 @@ namespace VacationPlannerWPF.ViewModels
                     }
                 }
 
-                var allVacations = _databaseService.GetVacations()
-                    .Where(v => v.EmployeeId == employee.Id && v.StartDate.Year == vacationYear && v.Id != result.Id)
+                var employeeVacations = _databaseService.GetVacations().Where(v => v.EmployeeId == employee.Id && v.Id != result.Id).ToList();
+                var allVacations = employeeVacations.Where(v => v.StartDate.Year == vacationYear)
                     .ToList();
 
                 int usedMain = 0;
@@ -1068,7 +1068,7 @@ namespace VacationPlannerWPF.ViewModels
                 if (travelDays > 0 && travelUsedByOthers)
                 { await ShowMessage("Ошибка", "Дни на дорогу уже использованы в другом отпуске."); return; }
 
-                var conflictingVacations = _databaseService.GetVacations().Where(v => v.EmployeeId == employee.Id && v.Id != result.Id)
+                var conflictingVacations = employeeVacations
                     .Where(v =>
                         (result.StartDate >= v.StartDate && result.StartDate <= v.EndDate) ||
                         (result.EndDate >= v.StartDate && result.EndDate <= v.EndDate) ||
