@@ -1533,7 +1533,7 @@ namespace VacationPlannerWPF.Views
             }
             else
             {
-                // ДЛЯ ОБЫЧНЫХ ОТПУСКОВ: используем прежний расчет по payableDaysCount
+                // ДЛЯ ОБЫЧНЫХ ОТПУСКОВ: расчет по payableDaysCount
                 var (payableDaysCount, holidayDaysCount, totalCalendarDays) =
                     _viewModel.GetHolidayInfoInVacation(originalStartDate, originalEndDate);
                     
@@ -1594,7 +1594,7 @@ namespace VacationPlannerWPF.Views
                 }
                 else
                 {
-                    // ДЛЯ ОБЫЧНЫХ ОТПУСКОВ: используем прежний расчет по payableDaysCount
+                    // ДЛЯ ОБЫЧНЫХ ОТПУСКОВ: расчет по payableDaysCount
                     var (payableDaysCount, holidayDaysCount, totalCalendarDays) =
                         _viewModel.GetHolidayInfoInVacation(originalStartDate, originalEndDate);
                         

@@ -121,7 +121,7 @@ namespace VacationPlannerWPF.Services
             reason TEXT,
             includes_travel_days INTEGER DEFAULT 0,
             additional_vacation_id INTEGER,
-            breakdown TEXT, -- ДОБАВЛЕНО НОВОЕ ПОЛЕ
+            breakdown TEXT,
             FOREIGN KEY (employee_id) REFERENCES employees (id) ON DELETE CASCADE
         );
 
@@ -1308,13 +1308,13 @@ SELECT
     e.personnel_number as employee_personnel_number,
     d.name as department, 
     p.name as position,
-    s.name as shift,  -- <-- ДОБАВЛЯЕМ СМЕНУ
+    s.name as shift,
     v.type, v.reason, v.includes_travel_days, v.additional_vacation_id, v.breakdown
 FROM vacations v
 JOIN employees e ON v.employee_id = e.id
 LEFT JOIN departments d ON e.department_id = d.id
 LEFT JOIN positions p ON e.position_id = p.id
-LEFT JOIN shifts s ON e.shift_id = s.id  -- <-- ДОБАВЛЯЕМ JOIN СО СМЕНАМИ
+LEFT JOIN shifts s ON e.shift_id = s.id
 ORDER BY v.start_date DESC";
 
             using var reader = command.ExecuteReader();
@@ -1359,13 +1359,13 @@ ORDER BY v.start_date DESC";
         e.personnel_number as employee_personnel_number,
         d.name as department, 
         p.name as position,
-        s.name as shift,  -- <-- ДОБАВЛЯЕМ СМЕНУ
+        s.name as shift,
         v.type, v.reason, v.includes_travel_days, v.additional_vacation_id, v.breakdown
     FROM vacations v
     JOIN employees e ON v.employee_id = e.id
     LEFT JOIN departments d ON e.department_id = d.id
     LEFT JOIN positions p ON e.position_id = p.id
-    LEFT JOIN shifts s ON e.shift_id = s.id  -- <-- ДОБАВЛЯЕМ JOIN СО СМЕНАМИ
+    LEFT JOIN shifts s ON e.shift_id = s.id
     WHERE v.id = @id";
                 command.Parameters.AddWithValue("@id", vacationId);
 
@@ -1514,7 +1514,7 @@ ORDER BY v.start_date DESC";
                         // Обновляем used_days сотрудника
                         int newYear = vacation.StartDate.Year;
 
-                        // Используем новый метод для обновления отпусков за конкретный год
+                        // Пересчитываем использование отпусков за конкретный год
                         UpdateVacationUsageForYear(connection, vacation, newYear);
 
                         // Если изменился год, также обновляем старый год
