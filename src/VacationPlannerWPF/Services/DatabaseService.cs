@@ -360,13 +360,13 @@ namespace VacationPlannerWPF.Services
 
         private void AddTestVacations(SqliteConnection connection)
         {
-            int currentYear = DateTime.Now.Year + 1;
+            int nextYear = DateTime.Now.Year + 1;
 
             var vacations = new[]
             {
-            (1, new DateTime(currentYear, 6, 1), new DateTime(currentYear, 6, 14), "approved", 14),
-            (2, new DateTime(currentYear, 7, 15), new DateTime(currentYear, 7, 28), "approved", 14),
-            (3, new DateTime(currentYear, 8, 1), new DateTime(currentYear, 9, 1), "approved", 32)
+            (1, new DateTime(nextYear, 6, 1), new DateTime(nextYear, 6, 14), "approved", 14),
+            (2, new DateTime(nextYear, 7, 15), new DateTime(nextYear, 7, 28), "approved", 14),
+            (3, new DateTime(nextYear, 8, 1), new DateTime(nextYear, 9, 1), "approved", 32)
         };
 
             foreach (var (empId, start, end, status, duration) in vacations)
@@ -389,17 +389,17 @@ namespace VacationPlannerWPF.Services
 
         private void AddTestHolidays(SqliteConnection connection)
         {
-            int currentYear = DateTime.Now.Year + 1;
+            int nextYear = DateTime.Now.Year + 1;
 
             var holidays = new[]
             {
-            (new DateTime(currentYear, 1, 1), "Новый год"),
-            (new DateTime(currentYear, 1, 7), "Рождество"),
-            (new DateTime(currentYear, 3, 8), "Международный женский день"),
-            (new DateTime(currentYear, 5, 1), "День труда"),
-            (new DateTime(currentYear, 5, 9), "День Победы"),
-            (new DateTime(currentYear, 6, 12), "День России"),
-            (new DateTime(currentYear, 11, 4), "День народного единства")
+            (new DateTime(nextYear, 1, 1), "Новый год"),
+            (new DateTime(nextYear, 1, 7), "Рождество"),
+            (new DateTime(nextYear, 3, 8), "Международный женский день"),
+            (new DateTime(nextYear, 5, 1), "День труда"),
+            (new DateTime(nextYear, 5, 9), "День Победы"),
+            (new DateTime(nextYear, 6, 12), "День России"),
+            (new DateTime(nextYear, 11, 4), "День народного единства")
         };
 
             foreach (var (date, comment) in holidays)
@@ -1622,12 +1622,12 @@ ORDER BY v.start_date DESC";
                             var parts = breakdownStr.Split(',');
                             foreach (var part in parts)
                             {
-                                var kv = part.Split(':');
-                                if (kv[0] == "M" && kv.Length == 2 && int.TryParse(kv[1], out int days))
+                                var tokens = part.Split(':');
+                                if (tokens[0] == "M" && tokens.Length == 2 && int.TryParse(tokens[1], out int days))
                                 {
                                     calculatedUsedDays += days;
                                 }
-                                else if (kv[0] == "A" && kv.Length >= 3 && int.TryParse(kv[2], out int addDays))
+                                else if (tokens[0] == "A" && tokens.Length >= 3 && int.TryParse(tokens[2], out int addDays))
                                 {
                                     calculatedUsedDays += addDays;
                                 }

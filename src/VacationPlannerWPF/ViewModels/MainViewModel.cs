@@ -823,12 +823,12 @@ namespace VacationPlannerWPF.ViewModels
                 {
                     foreach (var part in result.Breakdown.Split(','))
                     {
-                        var kv = part.Split(':');
-                        if (kv.Length >= 2)
+                        var tokens = part.Split(':');
+                        if (tokens.Length >= 2)
                         {
-                            if (kv[0] == "M") mainDays = int.Parse(kv[1]);
-                            else if (kv[0] == "T") travelDays = int.Parse(kv[1]);
-                            else if (kv[0] == "A" && kv.Length >= 3) additionalDays[int.Parse(kv[1])] = int.Parse(kv[2]);
+                            if (tokens[0] == "M") mainDays = int.Parse(tokens[1]);
+                            else if (tokens[0] == "T") travelDays = int.Parse(tokens[1]);
+                            else if (tokens[0] == "A" && tokens.Length >= 3) additionalDays[int.Parse(tokens[1])] = int.Parse(tokens[2]);
                         }
                     }
                 }
@@ -868,12 +868,12 @@ namespace VacationPlannerWPF.ViewModels
                     {
                         foreach (var part in v.Breakdown.Split(','))
                         {
-                            var kv = part.Split(':');
-                            if (kv.Length >= 2)
+                            var tokens = part.Split(':');
+                            if (tokens.Length >= 2)
                             {
-                                if (kv[0] == "M") usedMain += int.Parse(kv[1]);
-                                else if (kv[0] == "A" && kv.Length >= 3)
-                                    usedAdditional[int.Parse(kv[1])] = usedAdditional.GetValueOrDefault(int.Parse(kv[1])) + int.Parse(kv[2]);
+                                if (tokens[0] == "M") usedMain += int.Parse(tokens[1]);
+                                else if (tokens[0] == "A" && tokens.Length >= 3)
+                                    usedAdditional[int.Parse(tokens[1])] = usedAdditional.GetValueOrDefault(int.Parse(tokens[1])) + int.Parse(tokens[2]);
                             }
                         }
                     }
@@ -996,12 +996,12 @@ namespace VacationPlannerWPF.ViewModels
                 {
                     foreach (var part in result.Breakdown.Split(','))
                     {
-                        var kv = part.Split(':');
-                        if (kv.Length >= 2)
+                        var tokens = part.Split(':');
+                        if (tokens.Length >= 2)
                         {
-                            if (kv[0] == "M") mainDays = int.Parse(kv[1]);
-                            else if (kv[0] == "T") travelDays = int.Parse(kv[1]);
-                            else if (kv[0] == "A" && kv.Length >= 3) additionalDays[int.Parse(kv[1])] = int.Parse(kv[2]);
+                            if (tokens[0] == "M") mainDays = int.Parse(tokens[1]);
+                            else if (tokens[0] == "T") travelDays = int.Parse(tokens[1]);
+                            else if (tokens[0] == "A" && tokens.Length >= 3) additionalDays[int.Parse(tokens[1])] = int.Parse(tokens[2]);
                         }
                     }
                 }
@@ -1040,12 +1040,12 @@ namespace VacationPlannerWPF.ViewModels
                     {
                         foreach (var part in v.Breakdown.Split(','))
                         {
-                            var kv = part.Split(':');
-                            if (kv.Length >= 2)
+                            var tokens = part.Split(':');
+                            if (tokens.Length >= 2)
                             {
-                                if (kv[0] == "M") usedMain += int.Parse(kv[1]);
-                                else if (kv[0] == "A" && kv.Length >= 3)
-                                    usedAdditional[int.Parse(kv[1])] = usedAdditional.GetValueOrDefault(int.Parse(kv[1])) + int.Parse(kv[2]);
+                                if (tokens[0] == "M") usedMain += int.Parse(tokens[1]);
+                                else if (tokens[0] == "A" && tokens.Length >= 3)
+                                    usedAdditional[int.Parse(tokens[1])] = usedAdditional.GetValueOrDefault(int.Parse(tokens[1])) + int.Parse(tokens[2]);
                             }
                         }
                     }
@@ -2779,18 +2779,18 @@ namespace VacationPlannerWPF.ViewModels
                     {
                         foreach (var part in vacation.Breakdown.Split(','))
                         {
-                            var kv = part.Split(':');
-                            if (kv.Length >= 2)
+                            var tokens = part.Split(':');
+                            if (tokens.Length >= 2)
                             {
-                                switch (kv[0])
+                                switch (tokens[0])
                                 {
-                                    case "M": mainDays = int.Parse(kv[1]); break;
-                                    case "T": travelDays = int.Parse(kv[1]); break;
+                                    case "M": mainDays = int.Parse(tokens[1]); break;
+                                    case "T": travelDays = int.Parse(tokens[1]); break;
                                     case "A":
-                                        if (kv.Length >= 3)
+                                        if (tokens.Length >= 3)
                                         {
-                                            var avDays = int.Parse(kv[2]);
-                                            var avName = kv.Length >= 4 ? kv[3] : "Дополнительный";
+                                            var avDays = int.Parse(tokens[2]);
+                                            var avName = tokens.Length >= 4 ? tokens[3] : "Дополнительный";
                                             additionalParts.Add($"{avDays} - {avName}.,");
                                         }
                                         break;
