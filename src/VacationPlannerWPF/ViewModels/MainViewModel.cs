@@ -566,8 +566,7 @@ namespace VacationPlannerWPF.ViewModels
         {
             try
             {
-                var loadedData = _databaseService.GetCompanyData();
-                CompanyData = loadedData; // Это вызовет PropertyChanged
+                CompanyData = _databaseService.GetCompanyData(); // Это вызовет PropertyChanged
             }
             catch
             {
@@ -694,10 +693,10 @@ namespace VacationPlannerWPF.ViewModels
                 {
                     // Если у сотрудника нет должности, загружаем смены для первой должности
                     var departments = Departments.ToList();
-                    var defaultDepartment = departments.FirstOrDefault(d => d.Id == employee.DepartmentId);
-                    if (defaultDepartment != null && defaultDepartment.Positions.Any())
+                    var employeeDepartment = departments.FirstOrDefault(d => d.Id == employee.DepartmentId);
+                    if (employeeDepartment != null && employeeDepartment.Positions.Any())
                     {
-                        var firstPosition = defaultDepartment.Positions.First();
+                        var firstPosition = employeeDepartment.Positions.First();
                         shifts = _databaseService.GetShiftsByPosition(firstPosition.Id);
                     }
                     else if (departments.Any())
@@ -812,8 +811,7 @@ namespace VacationPlannerWPF.ViewModels
                 var employee = Employees.FirstOrDefault(e => e.Id == result.EmployeeId);
                 if (employee == null) return;
 
-                var vacationDate = result.StartDate;
-                var vacationYear = vacationDate.Year;
+                var vacationYear = result.StartDate.Year;
 
                 int mainDays = 0;
                 int travelDays = 0;
@@ -921,8 +919,8 @@ namespace VacationPlannerWPF.ViewModels
                     if (mainDays > 0) adjParts.Add($"M:{mainDays}");
                     foreach (var kvp in additionalDays)
                     {
-                        var nm = employee.AdditionalVacations.FirstOrDefault(a => a.Id == kvp.Key)?.Name ?? "Дополнительный";
-                        adjParts.Add($"A:{kvp.Key}:{kvp.Value}:{nm}");
+                        var avName = employee.AdditionalVacations.FirstOrDefault(a => a.Id == kvp.Key)?.Name ?? "Дополнительный";
+                        adjParts.Add($"A:{kvp.Key}:{kvp.Value}:{avName}");
                     }
                     if (travelDays > 0) adjParts.Add($"T:{travelDays}");
 
@@ -985,8 +983,7 @@ namespace VacationPlannerWPF.ViewModels
                 var employee = Employees.FirstOrDefault(e => e.Id == result.EmployeeId);
                 if (employee == null) return;
 
-                var dateVacation = result.StartDate;
-                int vacationYear = dateVacation.Year;
+                int vacationYear = result.StartDate.Year;
 
                 int mainDays = 0;
                 int travelDays = 0;
@@ -1084,8 +1081,8 @@ namespace VacationPlannerWPF.ViewModels
                     if (mainDays > 0) adjParts.Add($"M:{mainDays}");
                     foreach (var kvp in additionalDays)
                     {
-                        var nm = employee.AdditionalVacations.FirstOrDefault(a => a.Id == kvp.Key)?.Name ?? "Дополнительный";
-                        adjParts.Add($"A:{kvp.Key}:{kvp.Value}:{nm}");
+                        var avName = employee.AdditionalVacations.FirstOrDefault(a => a.Id == kvp.Key)?.Name ?? "Дополнительный";
+                        adjParts.Add($"A:{kvp.Key}:{kvp.Value}:{avName}");
                     }
                     if (travelDays > 0) adjParts.Add($"T:{travelDays}");
 
@@ -1679,8 +1676,8 @@ namespace VacationPlannerWPF.ViewModels
             try
             {
                 var mainWindow = System.Windows.Application.Current.Windows
-                    .OfType<System.Windows.Window>()
-                    .FirstOrDefault(w => w is MainWindow) as MainWindow;
+                    .OfType<MainWindow>()
+                    .FirstOrDefault();
 
                 if (mainWindow != null)
                 {
@@ -2350,12 +2347,12 @@ namespace VacationPlannerWPF.ViewModels
             worksheet.PageSetup.Margins.Footer = 0.3;
 
             // Ширина узких колонок сетки формы (167 колонок)
-            double totalWidthPoints = 1.2 * 0.105;
+            double columnWidth = 1.2 * 0.105;
 
             // Устанавливаем ширину всех 167 колонок
             for (int i = 1; i <= 167; i++)
             {
-                worksheet.Column(i).Width = totalWidthPoints;
+                worksheet.Column(i).Width = columnWidth;
             }
 
             // ЗАГОЛОВОК В ПРАВОМ УГЛУ
@@ -2427,11 +2424,11 @@ namespace VacationPlannerWPF.ViewModels
             orgNameSub.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
 
             // Шапка "Мнение выборного профсоюзного органа"
-            var unionDoc = worksheet.Range("A8:AL8");
-            unionDoc.Merge();
-            unionDoc.Value = "Мнение выборного профсоюзного органа";
-            unionDoc.Style.Font.FontName = "Times New Roman";
-            unionDoc.Style.Font.FontSize = 10;
+            var unionOpinion = worksheet.Range("A8:AL8");
+            unionOpinion.Merge();
+            unionOpinion.Value = "Мнение выборного профсоюзного органа";
+            unionOpinion.Style.Font.FontName = "Times New Roman";
+            unionOpinion.Style.Font.FontSize = 10;
 
             // Шапка "УТВЕРЖДАЮ" вверху справа
             var approval = worksheet.Range("DM8:EA8");
@@ -2522,9 +2519,9 @@ namespace VacationPlannerWPF.ViewModels
             yearHeader.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
             ApplyBorder(yearHeader);
 
-            var docNumberEmpty = worksheet.Range("DN11:EC11");
-            docNumberEmpty.Merge();
-            docNumberEmpty.Style.Border.BottomBorder = XLBorderStyleValues.Thin;
+            var directorSignatureLine = worksheet.Range("DN11:EC11");
+            directorSignatureLine.Merge();
+            directorSignatureLine.Style.Border.BottomBorder = XLBorderStyleValues.Thin;
 
             var inChargeValue = worksheet.Range("EG11:FK11");
             inChargeValue.Merge();
@@ -2747,8 +2744,8 @@ namespace VacationPlannerWPF.ViewModels
                 ApplyBorder(cell);
             }
             int currentRow = 19;
-            int personnelNumber = 0;
-            string lastName = "";
+            int rowNumber = 0;
+            string previousEmployeeName = "";
 
             // Сортируем по ФИО
             var sortedEmployees = employeesWithVacations.OrderBy(e => e.Name).ToList();
@@ -2762,10 +2759,10 @@ namespace VacationPlannerWPF.ViewModels
                     .ToList();
 
                 // Увеличиваем только для разных сотрудников
-                if (employee.Name != lastName)
+                if (employee.Name != previousEmployeeName)
                 {
-                    personnelNumber++;
-                    lastName = employee.Name;
+                    rowNumber++;
+                    previousEmployeeName = employee.Name;
                 }
 
                 // Для каждого отпуска создаем одну строку
@@ -2816,11 +2813,11 @@ namespace VacationPlannerWPF.ViewModels
                     string daysBreakdown = cellParts.Any() ? string.Join("\n", cellParts) : "";
                     string journeyValue = travelDays > 0 ? $"{travelDays}" : "";
 
-                    // PersNumber
-                    var personnelNumberCell = worksheet.Range($"A{currentRow}:T{currentRow}");
-                    personnelNumberCell.Merge();
-                    personnelNumberCell.Value = personnelNumber.ToString();
-                    ApplyCellStyle(personnelNumberCell);
+                    // № п/п
+                    var rowNumberCell = worksheet.Range($"A{currentRow}:T{currentRow}");
+                    rowNumberCell.Merge();
+                    rowNumberCell.Value = rowNumber.ToString();
+                    ApplyCellStyle(rowNumberCell);
 
                     // Должность
                     var positionCell = worksheet.Range($"U{currentRow}:AN{currentRow}");
@@ -2908,25 +2905,25 @@ namespace VacationPlannerWPF.ViewModels
             headOfDepartment.Style.Font.FontName = "Times New Roman";
             headOfDepartment.Style.Font.FontSize = 10;
 
-            var signatureLine = worksheet.Range($"AH{rowsEnd}:CI{rowsEnd}");
+            var positionLine = worksheet.Range($"AH{rowsEnd}:CI{rowsEnd}");
+            positionLine.Merge();
+            positionLine.Style.Border.BottomBorder = XLBorderStyleValues.Thin;
+
+            var signatureLine = worksheet.Range($"CN{rowsEnd}:DJ{rowsEnd}");
             signatureLine.Merge();
             signatureLine.Style.Border.BottomBorder = XLBorderStyleValues.Thin;
-
-            var nameLine = worksheet.Range($"CN{rowsEnd}:DJ{rowsEnd}");
-            nameLine.Merge();
-            nameLine.Style.Border.BottomBorder = XLBorderStyleValues.Thin;
 
             var fullNameLine = worksheet.Range($"DO{rowsEnd}:FK{rowsEnd}");
             fullNameLine.Merge();
             fullNameLine.Style.Border.BottomBorder = XLBorderStyleValues.Thin;
 
-            var signatureLabel = worksheet.Range($"AH{rowsEnd + 1}:CI{rowsEnd + 1}");
-            signatureLabel.Merge();
-            signatureLabel.Value = "(должность)";
-            signatureLabel.Style.Font.FontName = "Times New Roman";
-            signatureLabel.Style.Font.FontSize = 8;
-            signatureLabel.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
-            signatureLabel.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
+            var positionLabel = worksheet.Range($"AH{rowsEnd + 1}:CI{rowsEnd + 1}");
+            positionLabel.Merge();
+            positionLabel.Value = "(должность)";
+            positionLabel.Style.Font.FontName = "Times New Roman";
+            positionLabel.Style.Font.FontSize = 8;
+            positionLabel.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Center;
+            positionLabel.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
 
             var personalSignature = worksheet.Range($"CN{rowsEnd + 1}:DJ{rowsEnd + 1}");
             personalSignature.Merge();
