@@ -696,18 +696,18 @@ namespace VacationPlannerWPF.Dialogs
                 return startDate;
 
             DateTime currentDate = startDate;
-            int businessDays = 0;
+            int countedDays = 0;
 
-            while (businessDays < days)
+            while (countedDays < days)
             {
                 bool isHoliday = Holidays.Any(h => h.Date.Date == currentDate.Date);
 
                 if (!isHoliday)
                 {
-                    businessDays++;
+                    countedDays++;
                 }
 
-                if (businessDays >= days)
+                if (countedDays >= days)
                     break;
 
                 currentDate = currentDate.AddDays(1);

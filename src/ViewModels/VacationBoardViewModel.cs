@@ -358,7 +358,7 @@ namespace VacationPlannerWPF.ViewModels
             if (endDate.Year != startDate.Year) holidays.AddRange(GetHolidaysForYear(endDate.Year));
             var holidayDays = holidays.Count(h => h >= startDate && h <= endDate);
             var totalDays = (endDate - startDate).Days + 1;
-            var seniorityDays = 0;
+            var payableDays = 0;
             var holidaysFromStart = holidays.Where(h => h >= startDate).OrderBy(h => h).ToList();
             
             for (int k = 1; k <= totalDays; k++)
@@ -369,13 +369,13 @@ namespace VacationPlannerWPF.ViewModels
                 
                 if (calculatedEnd >= endDate)
                 {
-                    seniorityDays = k;
+                    payableDays = k;
                     break;
                 }
             }
             
-            Console.WriteLine($"Отпуск {startDate:dd.MM} - {endDate:dd.MM}: {seniorityDays} календ.дней + {holidayDays} праздн.дней = {totalDays} всего");
-            return (seniorityDays, holidayDays, totalDays);
+            Console.WriteLine($"Отпуск {startDate:dd.MM} - {endDate:dd.MM}: {payableDays} календ.дней + {holidayDays} праздн.дней = {totalDays} всего");
+            return (payableDays, holidayDays, totalDays);
         }
 
         public (bool IsValid, string Message) ValidateVacationChanges(int employeeId, int vacationId, DateTime newStartDate, DateTime newEndDate, int year)
@@ -421,28 +421,26 @@ namespace VacationPlannerWPF.ViewModels
 
                 var usedDays = GetUsedVacationDays(employeeId, year);
                 
-                int currentDuration = 0;
                 if (currentVacation != null)
                 {
-                    currentDuration = currentVacation.Duration;
-                    usedDays -= currentDuration;
+                    usedDays -= currentVacation.Duration;
                 }
 
-                int newDuration2;
+                int requestedDays;
                 if (currentVacation != null && IsCompositeVacation(currentVacation))
                 {
-                    newDuration2 = currentVacation.Duration;
+                    requestedDays = currentVacation.Duration;
                 }
                 else
                 {
                     var holidayInfo = GetHolidayInfoInVacation(newStartDate, newEndDate);
-                    newDuration2 = holidayInfo.payableDays;
+                    requestedDays = holidayInfo.payableDays;
                 }
 
-                if (usedDays + newDuration2 > allowedDays)
+                if (usedDays + requestedDays > allowedDays)
                 {
                     var availableDays = allowedDays - usedDays;
-                    return (false, $"Превышен лимит дней отпуска. Доступно: {availableDays} дней, требуется: {newDuration2} дней");
+                    return (false, $"Превышен лимит дней отпуска. Доступно: {availableDays} дней, требуется: {requestedDays} дней");
                 }
 
                 return (true, "Валидация пройдена успешно");
@@ -1002,12 +1000,12 @@ namespace VacationPlannerWPF.ViewModels
             }
 
             var shifts = _databaseService.GetShifts().AsEnumerable();
-            var activePositions = _databaseService.GetPositions()
+            var selectedPositionIds = _databaseService.GetPositions()
                 .Where(p => SelectedPositions.Contains(p.Name))
                 .Select(p => p.Id)
                 .ToList();
 
-            foreach (var shiftName in shifts.Where(s => activePositions.Contains(s.PositionId))
+            foreach (var shiftName in shifts.Where(s => selectedPositionIds.Contains(s.PositionId))
                                            .Select(s => s.Name)
                                            .Distinct())
             {
