@@ -376,7 +376,7 @@ namespace VacationPlannerWPF.Views
                 {
                     _viewModel.RefreshData();
 
-                    // Обновляем отображение выбранных термов в комбо-боксах
+                    // Обновляем отображение выбранных элементов в списках фильтров
                     if (_departmentsListBox != null)
                     {
                         _departmentsListBox.SelectionChanged -= DepartmentsListBox_SelectionChanged;
@@ -526,7 +526,7 @@ namespace VacationPlannerWPF.Views
                 }
                 
                 // Фон заголовка
-                var nameHeader = new Rectangle
+                var headerBackground = new Rectangle
                 {
                     Width = _mainCanvas.Width,
                     Height = _viewModel.HeaderHeight,
@@ -534,9 +534,9 @@ namespace VacationPlannerWPF.Views
                     Stroke = Brushes.Black, // Граница
                     StrokeThickness = 1
                 };
-                Canvas.SetLeft(nameHeader, 0);
-                Canvas.SetTop(nameHeader, 0);
-                _mainCanvas.Children.Add(nameHeader);
+                Canvas.SetLeft(headerBackground, 0);
+                Canvas.SetTop(headerBackground, 0);
+                _mainCanvas.Children.Add(headerBackground);
 
                 var nameText = new TextBlock
                 {
@@ -737,35 +737,35 @@ namespace VacationPlannerWPF.Views
                 _mainCanvas.Children.Add(rightBorder);
 
                 // Вертикальные разделительные линии в начале каждого месяца
-                double currentDayX = NameColumnWidth + PositionColumnWidth; // Начинаем с учетом фиксированных колонок
+                double currentMonthX = NameColumnWidth + PositionColumnWidth; // Начинаем с учетом фиксированных колонок
                 
                 // Сначала добавляем линии между месяцами
                 for (int month = 0; month < daysInMonths.Length; month++)
                 {
                     // Вертикальная линия в начале месяца
-                    var dayBorder = new Line
+                    var monthStartLine = new Line
                     {
-                        X1 = currentDayX, Y1 = 0,
-                        X2 = currentDayX, Y2 = totalHeight, // Включаем статистическую строку
+                        X1 = currentMonthX, Y1 = 0,
+                        X2 = currentMonthX, Y2 = totalHeight, // Включаем статистическую строку
                         Stroke = new SolidColorBrush(Color.FromArgb(150, 100, 100, 100)), // Полупрозрачная серая граница
                         StrokeThickness = 0.7 // Делаем линии между ячейками тоньше
                     };
-                    _mainCanvas.Children.Add(dayBorder);
+                    _mainCanvas.Children.Add(monthStartLine);
 
-                    currentDayX += daysInMonths[month] * DayWidth;
+                    currentMonthX += daysInMonths[month] * DayWidth;
                 }
                 
                 // Добавляем границы между месяцами в статистической строке
-                currentDayX = NameColumnWidth + PositionColumnWidth; // Сброс для границ
+                currentMonthX = NameColumnWidth + PositionColumnWidth; // Сброс для границ
                 for (int month = 0; month < daysInMonths.Length - 1; month++) // Но не для последнего месяца
                 {
-                    currentDayX += daysInMonths[month] * DayWidth;
+                    currentMonthX += daysInMonths[month] * DayWidth;
                     
                     // Тонкая вертикальная линия границы месяца
                     var monthBorder = new Line
                     {
-                        X1 = currentDayX, Y1 = tableHeight,
-                        X2 = currentDayX, Y2 = totalHeight, // Включаем статистическую строку
+                        X1 = currentMonthX, Y1 = tableHeight,
+                        X2 = currentMonthX, Y2 = totalHeight, // Включаем статистическую строку
                         Stroke = Brushes.Black,
                         StrokeThickness = 1 // Тонкие границы между месяцами
                     };
@@ -773,14 +773,14 @@ namespace VacationPlannerWPF.Views
                 }
                 
                 // Линия после фиксированных колонок в статистической строке
-                var rightEdgeBorderMain = new Line
+                var fixedColumnsBorder = new Line
                 {
                     X1 = NameColumnWidth + PositionColumnWidth, Y1 = tableHeight,
                     X2 = NameColumnWidth + PositionColumnWidth, Y2 = totalHeight, // Включаем статистическую строку
                     Stroke = Brushes.Black,
                     StrokeThickness = 1
                 };
-                _mainCanvas.Children.Add(rightEdgeBorderMain);
+                _mainCanvas.Children.Add(fixedColumnsBorder);
                 // Горизонтальные линии между строками сотрудников
                 for (int emp = 0; emp <= employeeCount; emp++)
                 {
@@ -1179,11 +1179,11 @@ namespace VacationPlannerWPF.Views
                 int allowedPercentage = _viewModel.GetAllowedPercentageForMonth(month);
         
                 // Рассчитываем допустимое количество отсутствующих для разрешенного процента
-                int minVacationersForAllowedRate = (int)Math.Floor((double)_viewModel.GetEmployeeNames().Length * allowedPercentage / 100.0);
+                int maxAllowedAbsent = (int)Math.Floor(_viewModel.GetEmployeeNames().Length * allowedPercentage / 100.0);
         
                 // Проверяем правила окраски
                 bool hasOverlap = dailyVacationCount[day] > 1; // Есть пересечение
-                bool exceedsLimit = dailyVacationCount[day] > minVacationersForAllowedRate; // Процент отсутствующих превышен
+                bool exceedsLimit = dailyVacationCount[day] > maxAllowedAbsent; // Процент отсутствующих превышен
         
                 // Логика окраски
                 if (hasOverlap && exceedsLimit)
@@ -1508,7 +1508,7 @@ namespace VacationPlannerWPF.Views
             _lastDragPoint = currentPoint; // Обновляем последнюю точку
             
             // Рассчитываем новое смещение
-            var deltaX = (int)Math.Round((currentPoint.X - _dragStartPoint.X) / DayWidth);
+            var deltaDays = (int)Math.Round((currentPoint.X - _dragStartPoint.X) / DayWidth);
             
             // Получаем оригинальные даты отпуска
             var yearStart = new DateTime(_viewModel.Year, 1, 1);
@@ -1528,8 +1528,8 @@ namespace VacationPlannerWPF.Views
             if (isComposite)
             {
                 // ДЛЯ СОСТАВНЫХ ОТПУСКОВ: перемещаем весь интервал целиком, не теряя дни дополнительного/дороги
-                newStartDate = originalStartDate.AddDays(deltaX);
-                newEndDate = originalEndDate.AddDays(deltaX);
+                newStartDate = originalStartDate.AddDays(deltaDays);
+                newEndDate = originalEndDate.AddDays(deltaDays);
             }
             else
             {
@@ -1537,13 +1537,13 @@ namespace VacationPlannerWPF.Views
                 var (payableDaysCount, holidayDaysCount, totalCalendarDays) =
                     _viewModel.GetHolidayInfoInVacation(originalStartDate, originalEndDate);
                     
-                newStartDate = yearStart.AddDays(Math.Max(0, _originalStartDay + deltaX));
+                newStartDate = yearStart.AddDays(Math.Max(0, _originalStartDay + deltaDays));
                 newEndDate = _viewModel.CalculateVacationEndDate(newStartDate, payableDaysCount);
             }
 
             // Индексы новых дат от начала года
-            int newStartDay = (int)(newStartDate - yearStart).Days;
-            int newEndDay = (int)(newEndDate - yearStart).Days;
+            int newStartDay = (newStartDate - yearStart).Days;
+            int newEndDay = (newEndDate - yearStart).Days;
 
             // ВАЛИДАЦИЯ В РЕАЛЬНОМ ВРЕМЕНИ
             var validation = _viewModel?.ValidateVacationChanges(_draggedVacation.EmployeeId, _draggedVacation.VacationId,
@@ -1568,9 +1568,9 @@ namespace VacationPlannerWPF.Views
             if (_draggedVacation == null) return;
             
             // Рассчитываем финальное смещение
-            var deltaX = (int)Math.Round((_lastDragPoint.X - _dragStartPoint.X) / DayWidth);
+            var deltaDays = (int)Math.Round((_lastDragPoint.X - _dragStartPoint.X) / DayWidth);
             
-            if (deltaX != 0)
+            if (deltaDays != 0)
             {
                 // Обновляем даты отпуска
                 var yearStart = new DateTime(_viewModel.Year, 1, 1);
@@ -1589,8 +1589,8 @@ namespace VacationPlannerWPF.Views
                 if (isComposite)
                 {
                     // ДЛЯ СОСТАВНЫХ ОТПУСКОВ: перемещаем весь интервал целиком
-                    newStartDate = originalStartDate.AddDays(deltaX);
-                    newEndDate = originalEndDate.AddDays(deltaX);
+                    newStartDate = originalStartDate.AddDays(deltaDays);
+                    newEndDate = originalEndDate.AddDays(deltaDays);
                 }
                 else
                 {
@@ -1598,7 +1598,7 @@ namespace VacationPlannerWPF.Views
                     var (payableDaysCount, holidayDaysCount, totalCalendarDays) =
                         _viewModel.GetHolidayInfoInVacation(originalStartDate, originalEndDate);
                         
-                    newStartDate = yearStart.AddDays(Math.Max(0, _originalStartDay + deltaX));
+                    newStartDate = yearStart.AddDays(Math.Max(0, _originalStartDay + deltaDays));
                     newEndDate = _viewModel.CalculateVacationEndDate(newStartDate, payableDaysCount);
                 }
                 
@@ -1813,7 +1813,7 @@ namespace VacationPlannerWPF.Views
             _lastResizePoint = currentPoint; // Обновляем последнюю точку
             
             // Рассчитываем новое смещение
-            var deltaX = (int)Math.Round((currentPoint.X - _resizeStartPoint.X) / DayWidth);
+            var deltaDays = (int)Math.Round((currentPoint.X - _resizeStartPoint.X) / DayWidth);
             
             var yearStart = new DateTime(_viewModel.Year, 1, 1);
             var originalStartDate = yearStart.AddDays(_originalResizeStartDay);
@@ -1825,7 +1825,7 @@ namespace VacationPlannerWPF.Views
             if (_resizeEdge == "left")
             {
                 // Изменяем левую границу (начало отпуска)
-                var leftDay = _originalResizeStartDay + deltaX;
+                var leftDay = _originalResizeStartDay + deltaDays;
                 if (leftDay >= _originalResizeEndDay) leftDay = _originalResizeEndDay;
                 
                 newStartDate = yearStart.AddDays(Math.Max(0, leftDay));
@@ -1833,15 +1833,15 @@ namespace VacationPlannerWPF.Views
             else if (_resizeEdge == "right")
             {
                 // Изменяем правую границу (конец отпуска)
-                var rightDay = _originalResizeEndDay + deltaX;
+                var rightDay = _originalResizeEndDay + deltaDays;
                 if (rightDay <= _originalResizeStartDay) rightDay = _originalResizeStartDay;
                 
                 newEndDate = yearStart.AddDays(Math.Min(DaysInYear - 1, rightDay));
             }
             
             // Индексы новых дат от начала года
-            int newStartDay = (int)(newStartDate - yearStart).Days;
-            int newEndDay = (int)(newEndDate - yearStart).Days;
+            int newStartDay = (newStartDate - yearStart).Days;
+            int newEndDay = (newEndDate - yearStart).Days;
 
             // ВАЛИДАЦИЯ В РЕАЛЬНОМ ВРЕМЕНИ
             var validation = ValidateResizeChanges(_resizedVacation, newStartDate, newEndDate);
@@ -1865,9 +1865,9 @@ namespace VacationPlannerWPF.Views
             if (_resizedVacation == null) return;
             
             // Рассчитываем финальное смещение
-            var deltaX = (int)Math.Round((_lastResizePoint.X - _resizeStartPoint.X) / DayWidth);
+            var deltaDays = (int)Math.Round((_lastResizePoint.X - _resizeStartPoint.X) / DayWidth);
             
-            if (deltaX != 0)
+            if (deltaDays != 0)
             {
                 // Обновляем даты отпуска
                 var yearStart = new DateTime(_viewModel.Year, 1, 1);
@@ -1880,7 +1880,7 @@ namespace VacationPlannerWPF.Views
                 if (_resizeEdge == "left")
                 {
                     // Изменяем левую границу (начало отпуска)
-                    var newStartDay = _originalResizeStartDay + deltaX;
+                    var newStartDay = _originalResizeStartDay + deltaDays;
                     if (newStartDay >= _originalResizeEndDay) newStartDay = _originalResizeEndDay;
                     
                     newStartDate = yearStart.AddDays(Math.Max(0, newStartDay));
@@ -1888,7 +1888,7 @@ namespace VacationPlannerWPF.Views
                 else if (_resizeEdge == "right")
                 {
                     // Изменяем правую границу (конец отпуска)
-                    var newEndDay = _originalResizeEndDay + deltaX;
+                    var newEndDay = _originalResizeEndDay + deltaDays;
                     if (newEndDay <= _originalResizeStartDay) newEndDay = _originalResizeStartDay;
                     
                     newEndDate = yearStart.AddDays(Math.Min(DaysInYear - 1, newEndDay));
