@@ -850,11 +850,11 @@ namespace VacationPlannerWPF.ViewModels
 
                 // Проверяем лимиты раздельно
                 var employeeVacations = _databaseService.GetVacations().Where(v => v.EmployeeId == employee.Id).ToList();
-                var allVacations = employeeVacations.Where(v => v.StartDate.Year == vacationYear).ToList();
+                var yearVacations = employeeVacations.Where(v => v.StartDate.Year == vacationYear).ToList();
 
                 int usedMain = 0;
                 Dictionary<int, int> usedAdditional = new Dictionary<int, int>();
-                foreach (var v in allVacations)
+                foreach (var v in yearVacations)
                 {
                     if (string.IsNullOrEmpty(v.Breakdown))
                     {
@@ -893,7 +893,7 @@ namespace VacationPlannerWPF.ViewModels
                     { await ShowMessage("Ошибка лимита", $"Недостаточно дней по доп. отпуску '{av.Name}'. Доступно: {av.Days - usedForAv} дн."); return; }
                 }
 
-                if (travelDays > 0 && allVacations.Any(v => v.IncludesTravelDays))
+                if (travelDays > 0 && yearVacations.Any(v => v.IncludesTravelDays))
                 { await ShowMessage("Ошибка", "Дни на дорогу уже использованы в этом году."); return; }
 
                 // Check for overlap with other vacations
@@ -1020,12 +1020,12 @@ namespace VacationPlannerWPF.ViewModels
                 }
 
                 var employeeVacations = _databaseService.GetVacations().Where(v => v.EmployeeId == employee.Id && v.Id != result.Id).ToList();
-                var allVacations = employeeVacations.Where(v => v.StartDate.Year == vacationYear)
+                var yearVacations = employeeVacations.Where(v => v.StartDate.Year == vacationYear)
                     .ToList();
 
                 int usedMain = 0;
                 Dictionary<int, int> usedAdditional = new Dictionary<int, int>();
-                foreach (var v in allVacations)
+                foreach (var v in yearVacations)
                 {
                     if (string.IsNullOrEmpty(v.Breakdown))
                     {
@@ -1061,7 +1061,7 @@ namespace VacationPlannerWPF.ViewModels
                     { await ShowMessage("Ошибка лимита", $"Недостаточно дней по доп. отпуску '{av.Name}'. Доступно: {av.Days - usedForAv} дн."); return; }
                 }
 
-                bool travelUsedByOthers = allVacations.Any(v => v.IncludesTravelDays);
+                bool travelUsedByOthers = yearVacations.Any(v => v.IncludesTravelDays);
                 if (travelDays > 0 && travelUsedByOthers)
                 { await ShowMessage("Ошибка", "Дни на дорогу уже использованы в другом отпуске."); return; }
 
