@@ -285,6 +285,8 @@ namespace VacationPlannerWPF.Tests
             Assert.True(db.UpdateVacation(moved));
             Assert.Equal(5, db.GetEmployeeUsedVacationDays(emp.Id, Year));
             Assert.Equal(10, db.GetEmployeeUsedVacationDays(emp.Id, Year + 1));
+            // у сотрудника остаются дни года, в котором отпуск теперь стоит
+            Assert.Equal(10, db.GetEmployee(emp.Id).UsedDays);
         }
 
         [Fact]

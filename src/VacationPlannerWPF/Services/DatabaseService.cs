@@ -1514,10 +1514,7 @@ ORDER BY v.start_date DESC";
                         // Обновляем used_days сотрудника
                         int newYear = vacation.StartDate.Year;
 
-                        // Пересчитываем использование отпусков за конкретный год
-                        UpdateVacationUsageForYear(connection, vacation, newYear);
-
-                        // Если изменился год, также обновляем старый год
+                        // Если изменился год, сначала обновляем старый год
                         if (oldYear != newYear)
                         {
                             // Создаем временный объект для старого года
@@ -1529,6 +1526,9 @@ ORDER BY v.start_date DESC";
 
                             UpdateVacationUsageForYear(connection, oldYearVacation, oldYear);
                         }
+
+                        // Пересчитываем использование отпусков за конкретный год (последним: его дни остаются у сотрудника)
+                        UpdateVacationUsageForYear(connection, vacation, newYear);
                     }
 
                     transaction.Commit();
@@ -1662,7 +1662,8 @@ ORDER BY v.start_date DESC";
             }
             catch
             {
-                // Ошибку игнорируем, чтобы не прерывать транзакцию
+                // Ошибку передаём вызывающему: он откатывает транзакцию и не сообщает об успехе
+                throw;
             }
         }
 
