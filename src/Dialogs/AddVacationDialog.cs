@@ -395,7 +395,7 @@ namespace VacationPlannerWPF.Dialogs
                 if (SelectedEmployee == null) return 0;
                 // Рассчитываем использованные дни в текущем году
                 int usedMainDays = GetUsedMainDays(SelectedEmployee.Id, SelectedDate.Year);
-                return SelectedEmployee.VacationDays - usedMainDays;
+                return Math.Max(0, SelectedEmployee.VacationDays - usedMainDays);
             }
         }
 
@@ -643,6 +643,11 @@ namespace VacationPlannerWPF.Dialogs
 
         private void UpdateCanCreate()
         {
+            IncreaseMainDaysCommand?.NotifyCanExecuteChanged();
+            DecreaseMainDaysCommand?.NotifyCanExecuteChanged();
+            IncreaseTravelDaysCommand?.NotifyCanExecuteChanged();
+            DecreaseTravelDaysCommand?.NotifyCanExecuteChanged();
+
             if (SelectedEmployee == null)
             {
                 CanCreate = false;
@@ -683,11 +688,6 @@ namespace VacationPlannerWPF.Dialogs
             }
 
             CanCreate = totalDays > 0;
-
-            IncreaseMainDaysCommand?.NotifyCanExecuteChanged();
-            DecreaseMainDaysCommand?.NotifyCanExecuteChanged();
-            IncreaseTravelDaysCommand?.NotifyCanExecuteChanged();
-            DecreaseTravelDaysCommand?.NotifyCanExecuteChanged();
         }
 
         private DateTime CalculateEndDate(DateTime startDate, int days)
