@@ -13,6 +13,7 @@ namespace VacationPlannerWPF.Views
         private Button _employeesButton;
         private string _currentSortColumn = "";
         private bool _isAscending = true;
+        private bool _isSubscribed;
 
         public DepartmentsView()
         {
@@ -42,9 +43,10 @@ namespace VacationPlannerWPF.Views
             _staffButton = this.StaffButton;
             _employeesButton = this.EmployeesButton;
 
-            // Подписываемся на изменения ViewModel
-            if (DataContext is MainViewModel viewModel)
+            // Подписываемся на изменения ViewModel один раз (Loaded приходит при каждом возврате на вкладку)
+            if (DataContext is MainViewModel viewModel && !_isSubscribed)
             {
+                _isSubscribed = true;
                 viewModel.PropertyChanged += (s, args) =>
                 {
                     if (args.PropertyName == nameof(MainViewModel.IsCompanyView) ||

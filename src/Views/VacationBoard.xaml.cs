@@ -93,15 +93,20 @@ namespace VacationPlannerWPF.Views
             _positionsListBox = PositionsListBox;
             _shiftsListBox = ShiftsListBox;
 
-            // Подписываемся на события
+            // Подписываемся на события (сначала отписываемся: Loaded приходит при каждом возврате на вкладку)
             if (_yearComboBox != null)
             {
+                _yearComboBox.SelectionChanged -= YearComboBox_SelectionChanged;
                 _yearComboBox.SelectionChanged += YearComboBox_SelectionChanged;
             }
 
             // Подписываемся на события мыши для холста
             if (_mainCanvas != null)
             {
+                _mainCanvas.MouseDown -= MainCanvas_MouseDown;
+                _mainCanvas.MouseMove -= MainCanvas_MouseMove;
+                _mainCanvas.MouseUp -= MainCanvas_MouseUp;
+                _mainCanvas.MouseLeave -= MainCanvas_MouseLeave;
                 _mainCanvas.MouseDown += MainCanvas_MouseDown;
                 _mainCanvas.MouseMove += MainCanvas_MouseMove;
                 _mainCanvas.MouseUp += MainCanvas_MouseUp;
@@ -1152,11 +1157,11 @@ namespace VacationPlannerWPF.Views
                     vacationControls.Add(rect);
                 }
 
+                // ** ДОБАВЛЯЕМ ДЕТАЛИ ОТПУСКА В СЛОВАРЬ ** (до текста: текст добавляется в этот же список)
+                _vacationControls[vacation] = vacationControls;
+
                 // Создаем текст с датами отпуска
                 CreateVacationText(vacation, startDay, endDay, employeeIndex);
-                
-                // ** ДОБАВЛЯЕМ ДЕТАЛИ ОТПУСКА В СЛОВАРЬ **
-                _vacationControls[vacation] = vacationControls;
             }
             catch (Exception ex)
             {
