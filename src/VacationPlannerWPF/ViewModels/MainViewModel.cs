@@ -516,7 +516,7 @@ namespace VacationPlannerWPF.ViewModels
                 Holidays.Clear();
 
                 // Фильтруем по выбранному году
-                var filteredHolidays = SelectedHolidayYear != 0
+                var filteredHolidays = SelectedHolidayYear.GetValueOrDefault() != 0
                     ? holidays.Where(h => h.Date.Year == SelectedHolidayYear)
                     : holidays;
 
@@ -1286,12 +1286,16 @@ namespace VacationPlannerWPF.ViewModels
                         {
                             LoadHolidays();
                         }
+                        else
+                        {
+                            await ShowMessage("Ошибка", "Ошибка при добавлении праздника в базу данных");
+                        }
                     }
                 }
             }
             catch
             {
-                // Ignore errors when adding holidays
+                await ShowMessage("Ошибка", "Ошибка при добавлении праздника");
             }
         }
 
@@ -1935,7 +1939,7 @@ namespace VacationPlannerWPF.ViewModels
             }
 
             // Применяем фильтр по году
-            if (SelectedYear != 0)
+            if (SelectedYear.GetValueOrDefault() != 0)
             {
                 allVacations = allVacations.Where(v =>
                     (v.StartDate.Year == SelectedYear) ||
@@ -1956,7 +1960,7 @@ namespace VacationPlannerWPF.ViewModels
             IEnumerable<Holiday> allHolidays = _databaseService.GetHolidays();
 
             // Применяем фильтр по году
-            if (SelectedHolidayYear != 0)
+            if (SelectedHolidayYear.GetValueOrDefault() != 0)
             {
                 allHolidays = allHolidays.Where(h => h.Date.Year == SelectedHolidayYear);
             }
@@ -1991,7 +1995,7 @@ namespace VacationPlannerWPF.ViewModels
                 System.Console.WriteLine($"RefreshVacationsOnly - фильтр по смене: '{SelectedShiftFilter}', найдено {allVacations.Count()} записей");
             }
 
-            if (SelectedYear != 0)
+            if (SelectedYear.GetValueOrDefault() != 0)
             {
                 allVacations = allVacations.Where(v =>
                     (v.StartDate.Year == SelectedYear) ||
@@ -2745,7 +2749,7 @@ namespace VacationPlannerWPF.ViewModels
             }
             int currentRow = 19;
             int rowNumber = 0;
-            string previousEmployeeName = "";
+            int previousEmployeeId = 0;
 
             // Сортируем по ФИО
             var sortedEmployees = employeesWithVacations.OrderBy(e => e.Name).ToList();
@@ -2759,10 +2763,10 @@ namespace VacationPlannerWPF.ViewModels
                     .ToList();
 
                 // Увеличиваем только для разных сотрудников
-                if (employee.Name != previousEmployeeName)
+                if (employee.Id != previousEmployeeId)
                 {
                     rowNumber++;
-                    previousEmployeeName = employee.Name;
+                    previousEmployeeId = employee.Id;
                 }
 
                 // Для каждого отпуска создаем одну строку
