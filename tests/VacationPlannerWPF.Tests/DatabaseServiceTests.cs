@@ -165,7 +165,8 @@ namespace VacationPlannerWPF.Tests
                 employee.PositionShiftCount = staffPosition.ShiftCount;
                 Assert.True(db.UpdateEmployee(employee));
             }
-            Assert.Equal(3, db.GetEmployee(emp.Id).PositionShiftCount);
+            // сотрудник остаётся в смене с тем же номером
+            Assert.Equal((3, "Смена 1"), (db.GetEmployee(emp.Id).PositionShiftCount, db.GetEmployee(emp.Id).Shift));
 
             Assert.True(db.DeletePosition(emp.PositionId));
             Assert.Null(db.GetPosition(emp.PositionId));

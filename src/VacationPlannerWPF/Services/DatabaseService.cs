@@ -802,6 +802,20 @@ namespace VacationPlannerWPF.Services
                     // Если количество смен изменилось, обновляем смены
                     if (result && oldShiftCount != position.ShiftCount)
                     {
+                        // Запоминаем номера смен сотрудников должности: после пересоздания смен они остаются в сменах с теми же номерами
+                        var employeeShifts = new List<(int employeeId, int shiftNumber)>();
+                        var employeeShiftsCommand = connection.CreateCommand();
+                        employeeShiftsCommand.Transaction = transaction;
+                        employeeShiftsCommand.CommandText = "SELECT e.id, s.shift_number FROM employees e JOIN shifts s ON s.id = e.shift_id WHERE s.position_id = @positionId";
+                        employeeShiftsCommand.Parameters.AddWithValue("@positionId", position.Id);
+                        using (var employeeShiftsReader = employeeShiftsCommand.ExecuteReader())
+                        {
+                            while (employeeShiftsReader.Read())
+                            {
+                                employeeShifts.Add((employeeShiftsReader.GetInt32(0), employeeShiftsReader.GetInt32(1)));
+                            }
+                        }
+
                         // Удаляем старые смены
                         var deleteShiftsCommand = connection.CreateCommand();
                         deleteShiftsCommand.Transaction = transaction;
@@ -811,6 +825,18 @@ namespace VacationPlannerWPF.Services
 
                         // Создаем новые смены
                         CreateShiftsForPosition(connection, position.Id, position.ShiftCount, position.Name);
+
+                        // Переводим сотрудников в новые смены с прежними номерами (если такого номера больше нет, смена не задана)
+                        foreach (var (employeeId, shiftNumber) in employeeShifts)
+                        {
+                            var moveEmployeeCommand = connection.CreateCommand();
+                            moveEmployeeCommand.Transaction = transaction;
+                            moveEmployeeCommand.CommandText = "UPDATE employees SET shift_id = (SELECT id FROM shifts WHERE position_id = @positionId AND shift_number = @shiftNumber) WHERE id = @employeeId";
+                            moveEmployeeCommand.Parameters.AddWithValue("@positionId", position.Id);
+                            moveEmployeeCommand.Parameters.AddWithValue("@shiftNumber", shiftNumber);
+                            moveEmployeeCommand.Parameters.AddWithValue("@employeeId", employeeId);
+                            moveEmployeeCommand.ExecuteNonQuery();
+                        }
 
                         // Загружаем обновленные смены в модель
                         var shifts = new List<Shift>();
