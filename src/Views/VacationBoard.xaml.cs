@@ -1542,7 +1542,8 @@ namespace VacationPlannerWPF.Views
                 var (payableDaysCount, holidayDaysCount, totalCalendarDays) =
                     _viewModel.GetHolidayInfoInVacation(originalStartDate, originalEndDate);
                     
-                newStartDate = yearStart.AddDays(Math.Max(0, _originalStartDay + deltaDays));
+                // Не раньше начала года; начало в прошлом году — не раньше прежнего
+                newStartDate = yearStart.AddDays(Math.Max(Math.Min(0, _originalStartDay), _originalStartDay + deltaDays));
                 newEndDate = _viewModel.CalculateVacationEndDate(newStartDate, payableDaysCount);
             }
 
@@ -1603,7 +1604,8 @@ namespace VacationPlannerWPF.Views
                     var (payableDaysCount, holidayDaysCount, totalCalendarDays) =
                         _viewModel.GetHolidayInfoInVacation(originalStartDate, originalEndDate);
                         
-                    newStartDate = yearStart.AddDays(Math.Max(0, _originalStartDay + deltaDays));
+                    // Не раньше начала года; начало в прошлом году — не раньше прежнего
+                    newStartDate = yearStart.AddDays(Math.Max(Math.Min(0, _originalStartDay), _originalStartDay + deltaDays));
                     newEndDate = _viewModel.CalculateVacationEndDate(newStartDate, payableDaysCount);
                 }
                 
@@ -1833,7 +1835,8 @@ namespace VacationPlannerWPF.Views
                 var leftDay = _originalResizeStartDay + deltaDays;
                 if (leftDay >= _originalResizeEndDay) leftDay = _originalResizeEndDay;
                 
-                newStartDate = yearStart.AddDays(Math.Max(0, leftDay));
+                // Не раньше начала года; начало в прошлом году — не раньше прежнего
+                newStartDate = yearStart.AddDays(Math.Max(Math.Min(0, _originalResizeStartDay), leftDay));
             }
             else if (_resizeEdge == "right")
             {
@@ -1841,7 +1844,8 @@ namespace VacationPlannerWPF.Views
                 var rightDay = _originalResizeEndDay + deltaDays;
                 if (rightDay <= _originalResizeStartDay) rightDay = _originalResizeStartDay;
                 
-                newEndDate = yearStart.AddDays(Math.Min(DaysInYear - 1, rightDay));
+                // Не позже конца года; конец в следующем году — не позже прежнего
+                newEndDate = yearStart.AddDays(Math.Min(Math.Max(DaysInYear - 1, _originalResizeEndDay), rightDay));
             }
             
             // Индексы новых дат от начала года
@@ -1888,7 +1892,8 @@ namespace VacationPlannerWPF.Views
                     var newStartDay = _originalResizeStartDay + deltaDays;
                     if (newStartDay >= _originalResizeEndDay) newStartDay = _originalResizeEndDay;
                     
-                    newStartDate = yearStart.AddDays(Math.Max(0, newStartDay));
+                    // Не раньше начала года; начало в прошлом году — не раньше прежнего
+                    newStartDate = yearStart.AddDays(Math.Max(Math.Min(0, _originalResizeStartDay), newStartDay));
                 }
                 else if (_resizeEdge == "right")
                 {
@@ -1896,7 +1901,8 @@ namespace VacationPlannerWPF.Views
                     var newEndDay = _originalResizeEndDay + deltaDays;
                     if (newEndDay <= _originalResizeStartDay) newEndDay = _originalResizeStartDay;
                     
-                    newEndDate = yearStart.AddDays(Math.Min(DaysInYear - 1, newEndDay));
+                    // Не позже конца года; конец в следующем году — не позже прежнего
+                    newEndDate = yearStart.AddDays(Math.Min(Math.Max(DaysInYear - 1, _originalResizeEndDay), newEndDay));
                 }
                 
                 // ПРОВЕРЯЕМ ВАЛИДНОСТЬ ИЗМЕНЕНИЙ ПЕРЕД СОХРАНЕНИЕМ
