@@ -166,7 +166,8 @@ namespace VacationPlannerWPF.Tests
                 Assert.True(db.UpdateEmployee(employee));
             }
             // сотрудник остаётся в смене с тем же номером
-            Assert.Equal((3, "Смена 1"), (db.GetEmployee(emp.Id).PositionShiftCount, db.GetEmployee(emp.Id).Shift));
+            var rebuilt = db.GetEmployee(emp.Id);
+            Assert.Equal((3, "Смена 1"), (rebuilt.PositionShiftCount, rebuilt.Shift));
 
             Assert.True(db.DeletePosition(emp.PositionId));
             Assert.Null(db.GetPosition(emp.PositionId));
